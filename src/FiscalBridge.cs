@@ -1,7 +1,6 @@
 namespace ZenmeDex;
 using System.Text;using System.Text.Json;
 public sealed record FiscalSendResult(bool Success,string Message,string Response="");
-public interface IFiscalAdapter{string Name{get;}Task<FiscalSendResult> SendAsync(string payload,CancellationToken ct=default);}
 /// <summary>
 /// A new client per call with a 20-second timeout. The key is sent as a Bearer token only when it
 /// is non-blank.

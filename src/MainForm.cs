@@ -285,12 +285,12 @@ namespace ZenmeDex
 
             var sections = new List<(string Title, string Icon, (string Title, string Icon, Action Action)[] Items)>
             {
-                ("Ana Panel", "⌂", new[]
+                ("Ana Panel", "⌂", new (string Title, string Icon, Action Action)[]
                 {
                     ("Genel Bakış", "⌂", () => ShowPage(new DashboardPage(OpenSale, OpenProducts, OpenCustomers, OpenReports, OpenBackup, OpenSettings), activeNav)),
                     ("Hızlı Satış", "₺", OpenSale)
                 }),
-                ("Ürün & Stok", "▦", new[]
+                ("Ürün & Stok", "▦", new (string Title, string Icon, Action Action)[]
                 {
                     ("Ürün Yönetimi", "▦", OpenProducts),
                     ("Ürün Ekle", "+", () => ShowPage(new ProductEditPage(), activeNav)),
@@ -300,7 +300,7 @@ namespace ZenmeDex
                     ("Kritik Stok", "!", () => new CriticalStockForm().ShowDialog()),
                     ("Stok Sayımı", "#", () => new StockCountForm().ShowDialog())
                 }),
-                ("Cari & Satış", "₺", new[]
+                ("Cari & Satış", "₺", new (string Title, string Icon, Action Action)[]
                 {
                     ("Cari Hesap", "₺", OpenCustomers),
                     ("Satış Geçmişi", "↺", () => ShowPage(new SalesHistoryPage(), activeNav))
@@ -309,18 +309,18 @@ namespace ZenmeDex
                 {
                     ("Rapor Merkezi", "▥", OpenReports)
                 }),
-                ("Entegrasyon", "⚙", new[]
+                ("Entegrasyon", "⚙", new (string Title, string Icon, Action Action)[]
                 {
                     ("Yazar Kasa / GİB", "₺", () => ShowPage(new FiscalSettingsPage(), activeNav)),
                     ("Hızlı Mali Kurulum", "⚙", () => new FiscalSetupWizardForm().ShowDialog(this)),
                     ("Fiş Tasarımı", "▤", () => new ReceiptDesignerForm().ShowDialog(this))
                 }),
-                ("Personel", "👥", new[]
+                ("Personel", "👥", new (string Title, string Icon, Action Action)[]
                 {
                     ("Kullanıcı / Personel", "👥", () => ShowPage(new UsersStaffPage(), activeNav)),
                     ("Şifre Değiştir", "●", () => new ChangePasswordForm().ShowDialog(this))
                 }),
-                ("Sistem", "◆", new[]
+                ("Sistem", "◆", new (string Title, string Icon, Action Action)[]
                 {
                     ("Yedekleme", "□", OpenBackup),
                     ("Güncelleme", "↑", () => new UpdateCenterForm().ShowDialog(this)),

@@ -35,7 +35,7 @@ public static class ScaleBarcodeParser
             return false;
 
         var prefixes = Db.Setting("scale_prefixes", "20,21,22,23,24,25,26,27,28,29")
-            .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+            .Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
 
         var prefix = prefixes.FirstOrDefault(raw.StartsWith);
 

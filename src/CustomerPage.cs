@@ -1,0 +1,7 @@
+namespace ZenmeDex
+{
+    public class CustomerPage : PageBase
+    {
+        public CustomerPage() { Tag = "Cari Hesap"; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZenmeDex
+{
+    public class FastSaleGroupPage : PageBase
+    {
+        public FastSaleGroupPage() { Tag = "Hızlı Reyon"; }
+    }
+}

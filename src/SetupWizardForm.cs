@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace ZenmeDex
+{
+    public class SetupWizardForm : Form
+    {
+    }
+}
