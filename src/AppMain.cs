@@ -76,7 +76,19 @@ ORDER BY active DESC, id DESC");
     }
     void Passive() { int id=Id(); if(id>0){ Db.Execute($"UPDATE products SET active=0 WHERE id={id}"); LoadData(); } }
     void Activate() { int id=Id(); if(id>0){ Db.Execute($"UPDATE products SET active=1 WHERE id={id}"); LoadData(); } }
-    void ExportCsv() { MessageBox.Show("CSV aktarım kullanıma hazır; sonraki adımda dosya seçtirip dışa aktarım bağlanacak."); }
+    void ExportCsv() {
+        using var dlg = new SaveFileDialog { Filter = "CSV dosyası (*.csv)|*.csv", FileName = "urunler.csv" };
+        if(dlg.ShowDialog()!=DialogResult.OK) return;
+        ExportCsv(dlg.FileName);
+        MessageBox.Show("Ürünler CSV olarak aktarıldı:\n" + dlg.FileName);
+    }
+    public void ExportCsv(string path) {
+        string Cell(object v) { string s = Convert.ToString(v) ?? ""; return s.IndexOfAny(new[]{';','"','\r','\n'})>=0 ? "\"" + s.Replace("\"","\"\"") + "\"" : s; }
+        var cols = grid.Columns.Cast<DataGridViewColumn>().ToList();
+        var lines = new List<string> { string.Join(";", cols.Select(c => Cell(c.HeaderText))) };
+        foreach(DataGridViewRow r in grid.Rows) lines.Add(string.Join(";", cols.Select(c => Cell(r.Cells[c.Index].Value))));
+        File.WriteAllLines(path, lines, System.Text.Encoding.UTF8);
+    }
     void UpdateDetail() {
         if(grid.CurrentRow==null) { detail.Text="Seçili ürün yok."; return; }
         detail.Text = $"Seçili Ürün: {grid.CurrentRow.Cells["Ürün"].Value}   |   Barkod: {grid.CurrentRow.Cells["Barkod"].Value}   |   Stok: {grid.CurrentRow.Cells["Stok"].Value}   |   Satış: {grid.CurrentRow.Cells["Satış"].Value} TL";

@@ -147,6 +147,7 @@ namespace ZenmeDex
         public static bool CanOpen(string module,out string message)
         {
             module=(module??"").Trim();
+            module=module switch{"Ürün Listesi"=>"Ürün Yönetimi","Yeni Ürün"=>"Ürün Ekle","Kategoriler"=>"Kategori / Grup","Müşteriler / Cariler"=>"Cari Hesap","Rapor Merkezi"=>"Raporlar","Hızlı Mali Kurulum"=>"Yazar Kasa / GİB",_=>module};
             message="";
             if(module=="Ana Panel"||module=="Genel Bakış"||module=="Güncelleme"||module=="Şifre Değiştir")return true;
             if(module=="Ayarlar"||module=="Genel Ayarlar"||module=="Lisans / Bulut")

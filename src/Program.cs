@@ -66,7 +66,7 @@ public class PurchaseInvoiceForm : Form
         AddRow(head,0,"Fatura No",no,"Tedarikçi",firm);
         AddRow(head,1,"Toplam",total,"Not",note);
         var g=Grid();
-        g.DataSource=id>0?Db.Table("SELECT barcode Barkod,name Ürün,qty Miktar,price Fiyat,total Tutar FROM purchase_items WHERE purchase_id="+id):Db.Table("SELECT '' Barkod,'' Ürün,0 Miktar,0 Fiyat,0 Tutar WHERE 1=0");
+        g.DataSource=id>0?Db.Table("SELECT barcode Barkod,name Ürün,qty Miktar,buy Fiyat,total Tutar FROM purchase_items WHERE invoice_id="+id):Db.Table("SELECT '' Barkod,'' Ürün,0 Miktar,0 Fiyat,0 Tutar WHERE 1=0");
         main.Controls.Add(g,0,2);
         var btns=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.RightToLeft,BackColor=Bg};
         var kapat=Btn("Kapat",Slate); kapat.Click+=(_,_)=>f.Close();
