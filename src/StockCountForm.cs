@@ -96,7 +96,7 @@ namespace ZenmeDex
             // The count row is written before the stock update so it keeps the old system stock.
             // The two statements are separate calls, so a failure between them leaves a count row
             // without the stock change.
-            Db.Execute($"INSERT INTO stock_counts(barcode,name,old_stock,counted_stock,diff,note) VALUES('{Esc(barcode)}','{Esc(Convert.ToString(p.Rows[0]["name"]))}',{system.ToString(CultureInfo.InvariantCulture)},{counted.ToString(CultureInfo.InvariantCulture)},{diff.ToString(CultureInfo.InvariantCulture)},'Manuel stok sayımı')");
+            Db.Execute($"INSERT INTO stock_counts(barcode,old_stock,counted_stock,diff,note) VALUES('{Esc(barcode)}',{system.ToString(CultureInfo.InvariantCulture)},{counted.ToString(CultureInfo.InvariantCulture)},{diff.ToString(CultureInfo.InvariantCulture)},'Manuel stok sayımı')");
             Db.Execute($"UPDATE products SET stock={counted.ToString(CultureInfo.InvariantCulture)} WHERE barcode='{Esc(barcode)}'");
             actual.Clear();
             LoadData();

@@ -24,8 +24,7 @@ namespace ZenmeDex.Tests
             var seen = Modals.CloseWhile(() => Button(form, "Farkı Uygula").PerformClick());
             Assert.Contains(seen, s => s.Contains("Stok sayımı uygulandı.") && s.Contains("Fark: -2,00"));
             Assert.Equal(8m, Db.ScalarDecimal("SELECT stock FROM products WHERE barcode='FLT001'"));
-            var row = Db.Table("SELECT name,old_stock,counted_stock,diff FROM stock_counts WHERE barcode='FLT001'").Rows.Cast<DataRow>().Single();
-            Assert.Equal("Sayım Ürünü", row["name"]);
+            var row = Db.Table("SELECT old_stock,counted_stock,diff FROM stock_counts WHERE barcode='FLT001'").Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { 10.0, 8.0, -2.0 }, new[] { row["old_stock"], row["counted_stock"], row["diff"] });
         }
 
