@@ -16,7 +16,7 @@ namespace ZenmeDex.Tests
         public void UpdateCenterCheckOffersTheStandInsVersionAndHash()
         {
             TestDb.Fresh();
-            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "standin-update-" + System.Guid.NewGuid().ToString("N"))).FullName;
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "standin-update-folder")).FullName;
             File.WriteAllText(Path.Combine(dir, "ZenmeDex.exe"), "program");
             using var server = new StandInServer();
             server.Start(0, null, dir, "99.1.0");
