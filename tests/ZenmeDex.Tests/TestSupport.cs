@@ -43,10 +43,23 @@ namespace ZenmeDex.Tests
                     if (handle == null || !handle(f)) f.Close();
                 }
             };
+            // Click handlers that await continue on this thread, from the timer, whichever thread the
+            // test runner put this test on (Mono's Windows Forms context is bound to its first thread).
+            var previous = System.Threading.SynchronizationContext.Current;
+            var pending = new System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)>();
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new QueueContext(pending));
+            using var pump = new System.Windows.Forms.Timer { Interval = 50 };
+            pump.Tick += (_, _) => { if (pending.TryDequeue(out var work)) work.Item1(work.Item2); };
+            pump.Start();
             timer.Start();
-            action();
-            timer.Stop();
+            try { action(); }
+            finally { timer.Stop(); pump.Stop(); System.Threading.SynchronizationContext.SetSynchronizationContext(previous); }
             return seen;
+        }
+
+        sealed class QueueContext(System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)> queue) : System.Threading.SynchronizationContext
+        {
+            public override void Post(System.Threading.SendOrPostCallback d, object state) => queue.Enqueue((d, state));
         }
 
         static IEnumerable<string> AllText(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x.Text }.Concat(AllText(x)));
