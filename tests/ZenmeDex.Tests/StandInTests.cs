@@ -36,7 +36,6 @@ namespace ZenmeDex.Tests
                 Assert.Equal(server.UpdateSha256, Hex(sha.ComputeHash(web.DownloadData(server.BaseUrl + "/download/update.zip"))));
         }
 
-        // Needs the real CloudSyncClient (issue 4); against the skeleton it fails on the "auth_error" line.
         [Fact]
         public async Task MemberLoginIsRefusedAndTheLicenceStaysLocked()
         {
