@@ -114,11 +114,11 @@ namespace ZenmeDex
             // reloads the list, so a product lifted above its minimum drops out of it.
             save.Click += (_, _) =>
             {
-                // Dots are turned into commas before parsing with the current culture, so "2.5"
-                // and "2,5" both give 2.5 under a comma-decimal culture. Text that still fails to
-                // parse is saved as 0 rather than rejected.
-                decimal s = decimal.TryParse(stock.Text.Replace(".", ","), out decimal sv) ? sv : 0;
-                decimal mn = decimal.TryParse(min.Text.Replace(".", ","), out decimal mv) ? mv : 0;
+                // A text with a comma drops its group dots ("1.200,00"); otherwise dots are turned
+                // into commas, so "2.5" and "2,5" both give 2.5 under a comma-decimal culture. Text
+                // that still fails to parse is saved as 0 rather than rejected.
+                decimal Parse(string t) => decimal.TryParse(t.Contains(',') ? t.Replace(".", "") : t.Replace(".", ","), out decimal v) ? v : 0;
+                decimal s = Parse(stock.Text), mn = Parse(min.Text);
                 // Numbers are written with the invariant culture so SQL always gets a dot decimal,
                 // for example 2.5 and never 2,5.
                 Db.Execute($"UPDATE products SET stock={s.ToString(CultureInfo.InvariantCulture)}, min_stock={mn.ToString(CultureInfo.InvariantCulture)} WHERE barcode='{Esc(barcode)}'");

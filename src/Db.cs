@@ -438,13 +438,14 @@ LIMIT 1";
                 {
                     cmd.CommandText = "SELECT * FROM user_permissions WHERE user_id=@id LIMIT 1";
                     cmd.Parameters.AddWithValue("@id", Convert.ToInt32(userId));
+                    // The row is read before the settings are written: an open reader locks them out.
+                    Dictionary<string, string>? row = null;
                     using (var r = cmd.ExecuteReader())
-                    {
-                        // Only the exact text "1" counts as granted. When the user has no
-                        // permission row, or the read fails, only sale and customers are granted.
-                        if (r.Read()) foreach (var k in keys) Set("current_perm_" + k, Convert.ToString(r[k]) == "1" ? "1" : "0");
-                        else { Set("current_perm_can_sale", "1"); Set("current_perm_can_customers", "1"); }
-                    }
+                        if (r.Read()) row = keys.ToDictionary(k => k, k => Convert.ToString(r[k]) ?? "");
+                    // Only the exact text "1" counts as granted. When the user has no
+                    // permission row, or the read fails, only sale and customers are granted.
+                    if (row != null) foreach (var k in keys) Set("current_perm_" + k, row[k] == "1" ? "1" : "0");
+                    else { Set("current_perm_can_sale", "1"); Set("current_perm_can_customers", "1"); }
                 }
             }
             catch { Set("current_perm_can_sale", "1"); Set("current_perm_can_customers", "1"); }

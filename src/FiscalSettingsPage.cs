@@ -413,7 +413,7 @@ VALUES(@type,@brand,@provider,@model,@conn,@ip,@port,@api,@key,@user,@pass,@vkn,
                 cmd.ExecuteNonQuery();
                 // The new id is taken so that the printer row can be written with the same key and
                 // the new row reselected.
-                int id = Convert.ToInt32(Db.Scalar("SELECT last_insert_rowid()"));
+                int id = Convert.ToInt32(cn.LastInsertRowId);
                 // The printer row is written after the fiscal row, because it reuses the fiscal
                 // row's id as its own primary key.
                 SavePrinter(id);

@@ -121,8 +121,9 @@ public class ReceiptForm:Form
         string address=Db.Setting("company_address","");
         string phone=Db.Setting("company_phone","");
         string header=Db.Setting("receipt_header","");
-        // If receipt_footer is absent, receipt_note is used, and after that the fixed greeting.
-        string footer=Db.Setting("receipt_footer",Db.Setting("receipt_note","İyi günler dileriz."));
+        // If receipt_footer is absent or empty, receipt_note is used, and after that the fixed greeting.
+        string footer=Db.Setting("receipt_footer","");
+        if(string.IsNullOrWhiteSpace(footer)) footer=Db.Setting("receipt_note","İyi günler dileriz.");
         string legal=Db.Setting("receipt_legal_note","Bu çıktı bilgi fişidir. Mali belge yerine geçmez.");
         string currency=Db.Setting("currency","TRY");
         // A non-numeric mode falls back to 0, which prints the information-slip label.

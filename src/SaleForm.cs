@@ -33,6 +33,8 @@ namespace ZenmeDex
         readonly Label totalLbl = new(), countLbl = new(), customerLbl = new();
         readonly TabControl lists = new();
         string customer = "", phone = "";
+        // The fiscal sends of every sale screen, one after another.
+        static Task sending = Task.CompletedTask;
         decimal Total => cart.Sum(l => l.Total);
 
         public SaleForm()
@@ -331,7 +333,7 @@ WHERE g.group_id=@g AND IFNULL(g.active,1)=1 AND p.active=1 AND p.fast=1 ORDER B
             using (var c = Db.Open())
             using (var tx = c.BeginTransaction())
             {
-                Run(c, tx, "INSERT INTO sales(no,customer,total,pay_type,paid,remain,status) VALUES('',@c,@t,@pt,@p,@r,'completed')", ("@c", customer), ("@t", total), ("@pt", payType), ("@p", paid), ("@r", remain));
+                Run(c, tx, "INSERT INTO sales(no,customer,total,pay_type,paid,remain,status,created_at) VALUES('',@c,@t,@pt,@p,@r,'completed',datetime('now','localtime'))", ("@c", customer), ("@t", total), ("@pt", payType), ("@p", paid), ("@r", remain));
                 long id = Convert.ToInt64(Run(c, tx, "SELECT last_insert_rowid()"));
                 // The row id makes the number unique.
                 no = prefix + "-" + DateTime.Now.ToString("yyyyMMdd") + "-" + id.ToString("D6");
@@ -340,7 +342,7 @@ WHERE g.group_id=@g AND IFNULL(g.active,1)=1 AND p.active=1 AND p.fast=1 ORDER B
                 {
                     var v = Run(c, tx, "SELECT IFNULL(vat,0) FROM products WHERE barcode=@b LIMIT 1", ("@b", l.Barcode));
                     decimal vat = v == null || v == DBNull.Value ? 0 : Convert.ToDecimal(v);
-                    if (showVat) vatTotal += l.Total * vat / 100m;
+                    vatTotal += l.Total * vat / 100m;
                     Run(c, tx, "INSERT INTO sale_items(sale_id,barcode,name,qty,price,total) VALUES(@s,@b,@n,@q,@p,@t)", ("@s", id), ("@b", l.Barcode), ("@n", l.Name), ("@q", l.Qty), ("@p", l.Price), ("@t", l.Total));
                     Run(c, tx, "UPDATE products SET stock=IFNULL(stock,0)-@q WHERE barcode=@b", ("@q", l.Qty), ("@b", l.Barcode));
                     items.Add(new { barcode = l.Barcode, name = l.Name, qty = l.Qty, price = l.Price, total = l.Total, vat });
@@ -348,7 +350,7 @@ WHERE g.group_id=@g AND IFNULL(g.active,1)=1 AND p.active=1 AND p.fast=1 ORDER B
                 Run(c, tx, "INSERT INTO cash(type,title,amount,note) VALUES('in',@t,@a,@n)", ("@t", "Satış " + no), ("@a", Math.Min(paid, total)), ("@n", note));
                 if (remain > 0)
                 {
-                    var cid = Run(c, tx, "SELECT id FROM customers WHERE name=@n AND IFNULL(phone,'')=@p ORDER BY id LIMIT 1", ("@n", customer), ("@p", phone));
+                    var cid = Run(c, tx, "SELECT id FROM customers WHERE TRIM(name)=@n AND TRIM(IFNULL(phone,''))=@p ORDER BY id LIMIT 1", ("@n", customer.Trim()), ("@p", phone.Trim()));
                     long customerId = cid == null || cid == DBNull.Value ? 0 : Convert.ToInt64(cid);
                     Run(c, tx, "UPDATE customers SET balance=IFNULL(balance,0)+@r WHERE id=@id", ("@r", remain), ("@id", customerId));
                     Run(c, tx, "INSERT INTO customer_transactions(customer_id,type,title,amount,note) VALUES(@id,'debt',@t,@a,@n)", ("@id", customerId), ("@t", "Satış " + no), ("@a", remain), ("@n", note));
@@ -362,14 +364,15 @@ WHERE g.group_id=@g AND IFNULL(g.active,1)=1 AND p.active=1 AND p.fast=1 ORDER B
             }
             foreach (var bc in cart.Select(l => l.Barcode).Distinct()) Db.TouchClientProduct(bc);
             Db.Log("sale_completed", no + " / " + total.ToString("N2") + " / " + payType);
-            // It sends only when fiscal_auto_send is "1"; the sale does not wait for it.
-            if (queue) _ = FiscalBridge.ProcessPendingAsync();
+            // It sends only when fiscal_auto_send is "1"; the sale does not wait for it, and each run
+            // starts after the one before it has ended, so no pending row is read by two runs.
+            if (queue) sending = sending.ContinueWith(_ => FiscalBridge.ProcessPendingAsync(), TaskScheduler.Default).Unwrap();
 
             var sb = new StringBuilder();
             if (customer != "") sb.AppendLine("Müşteri: " + customer);
             foreach (var l in cart) { sb.AppendLine(l.Name); sb.AppendLine("  " + l.Qty.ToString("0.###") + " x " + l.Price.ToString("N2") + " = " + l.Total.ToString("N2")); }
             if (remain > 0) sb.AppendLine("Cari kalan: " + remain.ToString("N2"));
-            using (var receipt = new ReceiptForm(sb.ToString(), no, total, Math.Round(vatTotal, 2), payType)) receipt.ShowDialog(this);
+            using (var receipt = new ReceiptForm(sb.ToString(), no, total, showVat ? Math.Round(vatTotal, 2) : 0, payType)) receipt.ShowDialog(this);
             cart.Clear(); customer = phone = ""; RefreshCart();
         }
 
@@ -389,7 +392,10 @@ WHERE g.group_id=@g AND IFNULL(g.active,1)=1 AND p.active=1 AND p.fast=1 ORDER B
             cart.Clear(); customer = phone = ""; RefreshCart();
         }
 
-        /// <summary>BEKLEYENLER: the chosen held sale comes back into the cart and leaves the held tables.</summary>
+        /// <summary>
+        /// BEKLEYENLER: the chosen held sale leaves the held tables and its lines come back into the
+        /// cart through the same stock check as a scan.
+        /// </summary>
         void RecallHeld()
         {
             var held = Db.Table("SELECT id,title Başlık,customer Müşteri,phone Telefon,total Tutar,created_at Tarih FROM held_sales ORDER BY id DESC");
@@ -409,6 +415,7 @@ WHERE g.group_id=@g AND IFNULL(g.active,1)=1 AND p.active=1 AND p.fast=1 ORDER B
                 f.Controls.Add(g); f.Controls.Add(bottom);
                 if (f.ShowDialog(this) != DialogResult.OK || id <= 0) return;
             }
+            var lines = new List<(Line Line, decimal Qty, decimal Price)>();
             using (var c = Db.Open())
             using (var tx = c.BeginTransaction())
             {
@@ -417,11 +424,12 @@ WHERE g.group_id=@g AND IFNULL(g.active,1)=1 AND p.active=1 AND p.fast=1 ORDER B
                     if (r.Read() && Convert.ToString(r["customer"]) != "") { customer = Convert.ToString(r["customer"]) ?? ""; phone = Convert.ToString(r["phone"]) ?? ""; }
                 using (var cmd = Cmd(c, tx, "SELECT barcode,name,qty,price FROM held_sale_items WHERE held_id=@id ORDER BY id", ("@id", id)))
                 using (var r = cmd.ExecuteReader())
-                    while (r.Read()) Merge(Convert.ToString(r["barcode"]) ?? "", Convert.ToString(r["name"]) ?? "", Convert.ToDecimal(r["qty"]), Convert.ToDecimal(r["price"]));
+                    while (r.Read()) lines.Add((new Line { Barcode = Convert.ToString(r["barcode"]) ?? "", Name = Convert.ToString(r["name"]) ?? "" }, Convert.ToDecimal(r["qty"]), Convert.ToDecimal(r["price"])));
                 Run(c, tx, "DELETE FROM held_sale_items WHERE held_id=@id", ("@id", id));
                 Run(c, tx, "DELETE FROM held_sales WHERE id=@id", ("@id", id));
                 tx.Commit();
             }
+            foreach (var (line, qty, price) in lines) Add(line, qty, price);
             RefreshCart();
         }
     }

@@ -94,6 +94,8 @@ namespace ZenmeDex.Tests
             Assert.DoesNotContain("Bu çıktı bilgi fişidir.", text);
             Assert.Contains(new string('=', 48), text);
             Assert.Contains("BELGE ONAYI CİHAZ/ENTEGRATÖRDEN", text);
+            // The footer is empty, so the receipt note takes its place.
+            Assert.Contains("İyi günler dileriz.", text);
         }
 
         [Fact]

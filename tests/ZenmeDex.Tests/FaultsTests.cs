@@ -74,6 +74,24 @@ namespace ZenmeDex.Tests
         }
 
         [Fact]
+        public void CriticalStockSaveKeepsAStockOfAThousandOrMore()
+        {
+            TestDb.Fresh();
+            Db.Execute("INSERT INTO products(barcode,name,stock,min_stock,active) VALUES('K1','Kola',1200,1500,1)");
+            using var form = new CriticalStockForm();
+            form.Show();
+            bool saved = false;
+            Modals.CloseWhile(() => Button(form, "Ürün Detayı").PerformClick(), f =>
+            {
+                if (f.Text != "Kritik Stok Ürün Detayı") return false;
+                // Only the minimum is changed; the save's own message comes from the dialog's loop.
+                if (!saved) { saved = true; All<TextBox>(f).Single(t => t.Text == "1.500,00").Text = "1000"; f.BeginInvoke(new System.Action(() => Button(f, "Stok Güncelle").PerformClick())); }
+                return true;
+            });
+            Assert.Equal((1200m, 1000m), (Db.ScalarDecimal("SELECT stock FROM products"), Db.ScalarDecimal("SELECT min_stock FROM products")));
+        }
+
+        [Fact]
         public void CsvExportWritesTheGridRows()
         {
             TestDb.Fresh();

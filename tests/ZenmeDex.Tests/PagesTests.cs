@@ -98,6 +98,32 @@ namespace ZenmeDex.Tests
             Assert.Equal(0, Db.ScalarInt("SELECT COUNT(*) FROM fast_sale_group_products"));
         }
 
+        [Fact]
+        public void StaffSavedWithPermissionsLogsInWithThemInTheSession()
+        {
+            TestDb.Fresh();
+            Assert.True(Db.Login("12", "1234", "admin"));
+            using var form = Host(new UsersStaffPage());
+            Type(form, "Firma içi giriş kodu", "200"); Type(form, "Parola", "4321"); Type(form, "Ad soyad", "Mehmet Kaya");
+            foreach (var box in All(form).OfType<CheckBox>().Where(c => c.Text == "Ürün/Stok Kartı" || c.Text == "Yedekleme")) box.Checked = true;
+            Assert.Contains(Modals.CloseWhile(() => Click(form, "Kaydet / Güncelle")), s => s.Contains("yetkileri kaydedildi"));
+            Assert.True(Db.Login("200", "4321"));
+            var keys = new[] { "can_sale", "can_products", "can_stock", "can_customers", "can_reports", "can_settings", "can_fiscal", "can_backup" };
+            Assert.Equal(new[] { "1", "1", "0", "1", "0", "0", "0", "1" }, keys.Select(k => Db.Setting("current_perm_" + k)));
+        }
+
+        [Fact]
+        public void SavedFiscalIntegrationKeepsItsPrinterRowUnderItsOwnId()
+        {
+            TestDb.Fresh();
+            using var form = Host(new FiscalSettingsPage());
+            Type(form, "Windows yazıcı adı", "PDF");
+            All(form).OfType<ComboBox>().Single(c => c.Items.Contains("80")).SelectedItem = "80";
+            Modals.CloseWhile(() => Click(form, "Satın Alınan Modülü Kaydet"));
+            Assert.Contains(Modals.CloseWhile(() => Click(form, "Seçili Tanımı Güncelle")), s => s.Contains("güncellendi"));
+            Assert.Equal(Db.ScalarInt("SELECT MAX(id) FROM fiscal_devices"), Db.ScalarInt("SELECT id FROM receipt_printers WHERE printer_name='PDF' AND paper_width=80"));
+        }
+
         static Form Host(Control page)
         {
             var form = new Form { Width = 1400, Height = 900 };

@@ -95,18 +95,19 @@ namespace ZenmeDex.Tests
             {
                 var boxes = All(d).OfType<TextBox>().Where(t => !(t.Parent is DataGridView)).ToList();
                 if (d is PartialPaymentDialog) { boxes[0].Text = "30"; Btn(d, "Ödemeyi Tamamla").PerformClick(); return true; }
-                if (d is CustomerSelectDialog) { boxes[1].Text = "Ayşe"; boxes[2].Text = "555"; Btn(d, "EKLE / KULLAN").PerformClick(); return true; }
+                // A new customer typed with a space at the end still gets the share on their balance.
+                if (d is CustomerSelectDialog) { boxes[1].Text = "Ayşe "; boxes[2].Text = "555"; Btn(d, "EKLE / KULLAN").PerformClick(); return true; }
                 return false;
             });
             var sale = Db.Table("SELECT * FROM sales").Rows[0];
             Assert.Equal(("Parçalı", "Ayşe", 30.0, 70.0), ((string)sale["pay_type"], (string)sale["customer"], (double)sale["paid"], (double)sale["remain"]));
-            Assert.Equal(70m, Num("SELECT balance FROM customers WHERE name='Ayşe'"));
-            Assert.Equal(70m, Num("SELECT t.amount FROM customer_transactions t JOIN customers c ON c.id=t.customer_id WHERE c.name='Ayşe'"));
+            Assert.Equal(70m, Num("SELECT balance FROM customers WHERE name='Ayşe '"));
+            Assert.Equal(70m, Num("SELECT t.amount FROM customer_transactions t JOIN customers c ON c.id=t.customer_id WHERE c.name='Ayşe '"));
             Assert.Equal(30m, Num("SELECT amount FROM cash"));
         }
 
         [Fact]
-        public void HoldThenRecallGivesBackTheSameLines()
+        public void HoldThenRecallGivesBackTheSameLinesThroughTheStockCheck()
         {
             TestDb.Fresh();
             Product("8690000000011", "Süt", 10m, 5m); Product("8690000000028", "Ekmek", 2.5m, 10m);
@@ -117,13 +118,19 @@ namespace ZenmeDex.Tests
             Assert.Empty(Lines(f));
             Assert.Equal((1, 2), (Db.ScalarInt("SELECT COUNT(*) FROM held_sales"), Db.ScalarInt("SELECT COUNT(*) FROM held_sale_items")));
 
-            Modals.CloseWhile(() => Btn(f, "BEKLEYENLER").PerformClick(), d =>
+            List<string> Recall() => Modals.CloseWhile(() => Btn(f, "BEKLEYENLER").PerformClick(), d =>
             {
                 if (d.Text != "Bekleyen Satışlar") return false;
                 Btn(d, "GERİ AL").PerformClick(); return true;
             });
+            Recall();
             Assert.Equal(before, Lines(f));
             Assert.Equal((0, 0), (Db.ScalarInt("SELECT COUNT(*) FROM held_sales"), Db.ScalarInt("SELECT COUNT(*) FROM held_sale_items")));
+
+            Btn(f, "BEKLET").PerformClick();
+            Db.Execute("UPDATE products SET stock=0 WHERE barcode='8690000000011'");
+            Assert.Contains(Recall(), s => s.Contains("Süt için stok yetersiz.\nMevcut stok: 0"));
+            Assert.Equal(new[] { before[1] }, Lines(f));
         }
 
         [Fact]
@@ -150,12 +157,14 @@ namespace ZenmeDex.Tests
             Scan(f, "8690000000011");
             Modals.CloseWhile(() => Btn(f, "KART").PerformClick());
             Assert.Equal(0, Db.ScalarInt("SELECT COUNT(*) FROM fiscal_queue"));
-            Db.Set("gib_auto_queue", "1");
+            Db.Set("gib_auto_queue", "1"); Db.Set("show_vat", "0");
             Scan(f, "8690000000011");
             Modals.CloseWhile(() => Btn(f, "KART").PerformClick());
             var row = Db.Table("SELECT q.*, s.no FROM fiscal_queue q JOIN sales s ON s.id=q.sale_id").Rows.Cast<System.Data.DataRow>().Single();
             Assert.Equal(("pending", (string)row["no"]), ((string)row["status"], (string)row["sale_no"]));
             Assert.Contains("8690000000011", (string)row["payload"]);
+            // show_vat only hides the VAT on the receipt; the payload carries it always.
+            Assert.Equal(2m, System.Text.Json.JsonDocument.Parse((string)row["payload"]).RootElement.GetProperty("vat_total").GetDecimal());
         }
 
         [Fact]
