@@ -5,7 +5,7 @@ using ZenmeDex;
 namespace ZenmeDex.Tests
 {
     /// <summary>One test per job, through the page or form as MainForm opens it.</summary>
-    public class JobsTests
+    public partial class PagesTests
     {
         [Fact]
         public void CancellingASaleMarksItCancelledReturnsItsStockAndIsRefusedTheSecondTime()
@@ -112,7 +112,7 @@ namespace ZenmeDex.Tests
         }
 
         [Fact]
-        public void DatabaseBackupIsACopyThatOpensWithTheSameProducts()
+        public void DatabaseBackupIsACopyThatOpensWithTheSameProductsAndTheLocalProductsFileHoldsTheLocalOnes()
         {
             TestDb.Fresh();
             Db.Execute("INSERT INTO products(barcode,name,price) VALUES('869001','Çay',50),('869002','Kahve',80)");
@@ -128,6 +128,17 @@ namespace ZenmeDex.Tests
                 copy.Open();
                 using var cmd = new SQLiteCommand("SELECT group_concat(barcode||'/'||name||'/'||price, ';') FROM products", copy);
                 Assert.Equal("869001/Çay/50.0;869002/Kahve/80.0", cmd.ExecuteScalar());
+            }
+            finally { File.Delete(path); }
+
+            Db.Execute("INSERT INTO products(barcode,name,product_source) VALUES('900','Havuz Ürünü','cloud')");
+            message = Assert.Single(Modals.CloseWhile(() => Click(form, "YEREL ÜRÜNLERİ AYRI YEDEKLE")), s => s.Contains("Yerel ürün yedeği oluşturuldu:\n"));
+            path = message.Substring(message.IndexOf(":\n") + 2).Split('|')[0];
+            try
+            {
+                Assert.StartsWith("/tmp/zenmedex-tests-home/", path);
+                var names = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path)).RootElement.EnumerateArray().Select(p => p.GetProperty("name").GetString());
+                Assert.Equal(new[] { "Kahve", "Çay" }, names);
             }
             finally { File.Delete(path); }
         }
@@ -170,23 +181,10 @@ namespace ZenmeDex.Tests
         // SettingsPage is internal; MainForm.OpenSettings makes it with its public constructor.
         static Control Settings() => (Control)Activator.CreateInstance(typeof(ProductsPage).Assembly.GetType("ZenmeDex.SettingsPage"));
 
-        static Form Host(Control page)
-        {
-            var form = new Form { Width = 1400, Height = 900 };
-            page.Dock = DockStyle.Fill; form.Controls.Add(page); form.Show(); Application.DoEvents();
-            return form;
-        }
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-        static List<DataGridView> Grids(Control root) => All(root).OfType<DataGridView>().ToList();
         static List<string> Column(DataGridView grid, string column) => grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[column].Value)).ToList();
-        static void Type(Control root, string hint, string text) => All(root).OfType<TextBox>().Single(t => t.PlaceholderText == hint).Text = text;
-        static void SelectRow(DataGridView grid, string column, string value) => grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[column].Value) == value).Cells[column];
-        static string Figure(Control root, string title) => All(root).OfType<Label>().Single(l => l.Text == title).Parent.Controls[1].Text;
-
-        // A button on a tab page is clicked with its page brought forward, as a user would.
-        static void Click(Control root, string text) => Press(All(root).OfType<Button>().Single(b => b.Text == text));
         // The button beside the box with this hint, where a page has one such button per box.
         static void ClickBeside(Control root, string hint, string text) => Press(All(root).OfType<TextBox>().Single(t => t.PlaceholderText == hint).Parent.Controls.OfType<Button>().Single(b => b.Text == text));
+        // A button on a tab page is clicked with its page brought forward, as a user would.
         static void Press(Button button)
         {
             for (Control c = button; c != null; c = c.Parent) if (c is TabPage page) ((TabControl)page.Parent).SelectedTab = page;

@@ -5,7 +5,7 @@ using ZenmeDex;
 
 namespace ZenmeDex.Tests
 {
-    public class PagesTests
+    public partial class PagesTests
     {
         [Fact]
         public void DashboardShowsTodaysFiguresAndItsButtonsCallTheirActions()
@@ -132,7 +132,7 @@ namespace ZenmeDex.Tests
         }
         static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
         static List<DataGridView> Grids(Control root) => All(root).OfType<DataGridView>().ToList();
-        static void Click(Control root, string text) => All(root).OfType<Button>().Single(b => b.Text == text).PerformClick();
+        static void Click(Control root, string text) => Press(All(root).OfType<Button>().Single(b => b.Text == text));
         static void Type(Control root, string hint, string text) => All(root).OfType<TextBox>().Single(t => t.PlaceholderText == hint).Text = text;
         static string Figure(Control root, string title) => All(root).OfType<Label>().Single(l => l.Text == title).Parent.Controls[1].Text;
         static void SelectRow(DataGridView grid, string column, string value) => grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[column].Value == value).Cells[column];
