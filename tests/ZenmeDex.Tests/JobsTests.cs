@@ -118,9 +118,13 @@ namespace ZenmeDex.Tests
             Db.Execute("INSERT INTO products(barcode,name,price) VALUES('869001','Çay',50),('869002','Kahve',80)");
             using var form = new BackupMaintenanceForm();
             form.Show(); Application.DoEvents();
-            var seen = Modals.CloseWhile(() => Click(form, "VERİTABANI YEDEK AL"));
-            var message = Assert.Single(seen, s => s.Contains("Yedek alındı:\n"));
-            var path = message.Substring(message.IndexOf(":\n") + 2).Split('|')[0];
+            // The file a button wrote, as its message names it.
+            string Written(string button, string says)
+            {
+                var message = Assert.Single(Modals.CloseWhile(() => Click(form, button)), s => s.Contains(says + ":\n"));
+                return message.Substring(message.IndexOf(":\n") + 2).Split('|')[0];
+            }
+            var path = Written("VERİTABANI YEDEK AL", "Yedek alındı");
             try
             {
                 Assert.Equal(Path.Combine(Db.DataDir, "backups"), Path.GetDirectoryName(path));
@@ -132,8 +136,7 @@ namespace ZenmeDex.Tests
             finally { File.Delete(path); }
 
             Db.Execute("INSERT INTO products(barcode,name,product_source) VALUES('900','Havuz Ürünü','cloud')");
-            message = Assert.Single(Modals.CloseWhile(() => Click(form, "YEREL ÜRÜNLERİ AYRI YEDEKLE")), s => s.Contains("Yerel ürün yedeği oluşturuldu:\n"));
-            path = message.Substring(message.IndexOf(":\n") + 2).Split('|')[0];
+            path = Written("YEREL ÜRÜNLERİ AYRI YEDEKLE", "Yerel ürün yedeği oluşturuldu");
             try
             {
                 Assert.StartsWith("/tmp/zenmedex-tests-home/", path);
