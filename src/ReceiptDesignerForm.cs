@@ -60,10 +60,11 @@ namespace ZenmeDex
         private Button B(string t,Color c){var b=new Button{Text=t,Width=150,Height=48,BackColor=c,ForeColor=Color.White,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",10,FontStyle.Bold),Margin=new Padding(8)};b.FlatAppearance.BorderSize=0;return b;}
         private void LoadSettings()
         {
-            // The defaults are the ones ReceiptForm falls back to, so the form shows what is printed.
+            // The defaults are the ones ReceiptForm falls back to, so the form shows what is printed;
+            // an empty footer stays empty here, and the receipt prints the note (Genel Ayarlar) instead.
             for(int i=0;i<keys.Length;i++) shows[i].Checked=Db.Setting(keys[i],"1")=="1";
             header.Text=Db.Setting("receipt_header","");
-            footer.Text=Db.Setting("receipt_footer",Db.Setting("receipt_note","İyi günler dileriz."));
+            footer.Text=Db.Setting("receipt_footer","");
             legal.Text=Db.Setting("receipt_legal_note","Bu çıktı bilgi fişidir. Mali belge yerine geçmez.");
             // ReceiptForm prints 48 columns only for "80"; every other width prints as 58.
             width.SelectedIndex=Db.Setting("receipt_width","58")=="80"?1:0;
