@@ -167,9 +167,9 @@ public class CategoryGroupPage : PageBase {
     void LoadData(){ cats.DataSource=Db.Table("SELECT id, name Kategori, active Aktif FROM categories ORDER BY active DESC, sort_order, name"); grps.DataSource=Db.Table("SELECT id, name 'Ürün Grubu', active Aktif FROM product_groups ORDER BY active DESC, sort_order, name"); }
     int CatId()=>cats.CurrentRow==null?0:Convert.ToInt32(cats.CurrentRow.Cells["id"].Value); int GrpId()=>grps.CurrentRow==null?0:Convert.ToInt32(grps.CurrentRow.Cells["id"].Value);
     void AddCat(){ if(catName.Text.Trim()==""){return;} Db.Execute("INSERT OR IGNORE INTO categories(name,active) VALUES('"+catName.Text.Replace("'","''")+"',1)"); catName.Clear(); LoadData(); }
-    void UpdateCat(){ int id=CatId(); if(id==0||catName.Text.Trim()==""){return;} Db.Execute($"UPDATE categories SET name='{catName.Text.Replace("'","''")}' WHERE id={id}"); LoadData(); }
+    void UpdateCat(){ int id=CatId(); if(id==0||catName.Text.Trim()==""){return;} Db.Execute($"UPDATE OR IGNORE categories SET name='{catName.Text.Replace("'","''")}' WHERE id={id}"); LoadData(); }
     void PassiveCat(){ int id=CatId(); if(id==0){return;} Db.Execute($"UPDATE categories SET active=0 WHERE id={id}"); LoadData(); }
     void AddGrp(){ if(grpName.Text.Trim()==""){return;} Db.Execute("INSERT OR IGNORE INTO product_groups(name,active) VALUES('"+grpName.Text.Replace("'","''")+"',1)"); grpName.Clear(); LoadData(); }
-    void UpdateGrp(){ int id=GrpId(); if(id==0||grpName.Text.Trim()==""){return;} Db.Execute($"UPDATE product_groups SET name='{grpName.Text.Replace("'","''")}' WHERE id={id}"); LoadData(); }
+    void UpdateGrp(){ int id=GrpId(); if(id==0||grpName.Text.Trim()==""){return;} Db.Execute($"UPDATE OR IGNORE product_groups SET name='{grpName.Text.Replace("'","''")}' WHERE id={id}"); LoadData(); }
     void PassiveGrp(){ int id=GrpId(); if(id==0){return;} Db.Execute($"UPDATE product_groups SET active=0 WHERE id={id}"); LoadData(); }
 }

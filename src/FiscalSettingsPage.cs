@@ -129,7 +129,7 @@ namespace ZenmeDex
             {
                 Dock = DockStyle.Fill,
                 ColumnCount = 6,
-                RowCount = 5,
+                RowCount = 6,
                 BackColor = Color.FromArgb(238, 243, 240)
             };
             g.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130));
@@ -138,7 +138,7 @@ namespace ZenmeDex
             g.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33));
             g.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130));
             g.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 34));
-            for (int i = 0; i < 5; i++) g.RowStyles.Add(new RowStyle(SizeType.Percent, 20));
+            for (int i = 0; i < 6; i++) g.RowStyles.Add(new RowStyle(SizeType.Percent, 20));
             wrap.Controls.Add(g);
 
             // The combo boxes and text boxes are recreated here, which replaces the
@@ -203,6 +203,9 @@ namespace ZenmeDex
             // The checkbox has no label cell, so it spans both of the last two columns.
             g.Controls.Add(active, 4, 4);
             g.SetColumnSpan(active, 2);
+
+            AddCell(g, 0, 5, "Not", note);
+            g.SetColumnSpan(note, 5);
 
             return wrap;
         }

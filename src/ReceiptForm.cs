@@ -88,7 +88,7 @@ public class ReceiptForm:Form
         var close=Btn("KAPAT",Slate); close.Click+=(_,_)=>Close();
         var print2=Btn("YAZDIR",Green); print2.Click+=(_,_)=>PrintReceipt(false);
         var choose2=Btn("YAZICI SEÇ",Blue); choose2.Click+=(_,_)=>PrintReceipt(true);
-        footer.Controls.Add(close); footer.Controls.Add(print2); footer.Controls.Add(choose2);
+        foreach(var b in new[]{close,print2,choose2}){ b.Dock=DockStyle.None; footer.Controls.Add(b); }
     }
     public void PrintDirect() => PrintReceipt(false);
 

@@ -93,10 +93,9 @@ internal class SettingsPage : PageBase
         AddRow(g,1,"Vergi Dairesi",taxOffice,"VKN / TCKN",taxNo);
         AddRow(g,2,"MERSİS",mersis,"Şube",branch);
         AddRow(g,3,"Telefon",phone,"E-posta",email);
-        // Only the city box is placed on the form. The district box is loaded and saved but is not
-        // added to any grid row.
         AddRow(g,4,"Web Sitesi",website,"İl / İlçe",city);
         g.Controls.Add(L("Adres"),0,5); g.Controls.Add(address,1,5); g.SetColumnSpan(address,3);
+        g.Controls.Add(L("İlçe"),2,6); g.Controls.Add(district,3,6);
         var note=InfoBox("Kurumsal fiş, satış raporu, lisans ve bulut firma doğrulama alanlarında bu firma kartı kullanılacak.");
         g.Controls.Add(note,0,7); g.SetColumnSpan(note,4);
         return p;
@@ -205,6 +204,7 @@ internal class SettingsPage : PageBase
         // fallback when the saved printer is missing. Blank printer names are skipped.
         printer=SelectBox(); printer.Items.Add("Varsayılan Windows Yazıcısı"); foreach(string p2 in System.Drawing.Printing.PrinterSettings.InstalledPrinters) if(!string.IsNullOrWhiteSpace(p2)) printer.Items.Add(p2);
         paper=SelectBox(); paper.Items.AddRange(new object[]{"58","80"});
+        paper.SelectedIndexChanged+=(_,_)=>receiptWidth.Text=paper.Text;
         AddRow(g,0,"Yazıcı",printer,"Kağıt",paper);
         var note=InfoBox("Yazdırma, fiş önizleme ve yazıcı seçimi bu ayarlara göre çalışır. Yazıcı boşsa Windows varsayılan yazıcısı kullanılır.");
         g.Controls.Add(note,0,3); g.SetColumnSpan(note,4);
@@ -358,8 +358,7 @@ Ana Hizmet: Çerkezköy Web Tasarım, Yazılım ve Ticari Otomasyon"};
     void Save(bool showMessage)
     {
         Db.Set("company",company.Text.Trim()); Db.Set("company_trade_title",tradeTitle.Text.Trim()); Db.Set("company_tax_office",taxOffice.Text.Trim()); Db.Set("company_tax_no",taxNo.Text.Trim()); Db.Set("company_mersis",mersis.Text.Trim()); Db.Set("company_phone",phone.Text.Trim()); Db.Set("company_email",email.Text.Trim()); Db.Set("company_website",website.Text.Trim()); Db.Set("company_address",address.Text.Trim()); Db.Set("company_city",city.Text.Trim()); Db.Set("company_district",district.Text.Trim()); Db.Set("branch_name",branch.Text.Trim());
-        // The receipt_width key comes only from the free-text width box. The paper combo is loaded
-        // from this same key in LoadSettings but is never written back here. Each checkbox is
+        // The receipt_width key comes from the width box, which a Kağıt choice fills. Each checkbox is
         // stored as "1" or "0". The theme index maps back to a key: 1 is "kebap", 2 is "teknik",
         // and anything else is "market". license_required and demo_limited_mode are always set to
         // "1". cloud_work_mode is derived from LicenseGuard in this order: licensed, then limited,

@@ -96,6 +96,12 @@ namespace ZenmeDex.Tests
             Assert.Contains("BELGE ONAYI CİHAZ/ENTEGRATÖRDEN", text);
             // The footer is empty, so the receipt note takes its place.
             Assert.Contains("İyi günler dileriz.", text);
+
+            receipt.Show(); Application.DoEvents();
+            var footer = All(receipt).OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>().ToList();
+            Assert.All(footer, b => Assert.Equal(44, b.Height));
+            footer.Single(b => b.Text == "KAPAT").PerformClick();
+            Assert.True(receipt.IsDisposed);
         }
 
         [Fact]

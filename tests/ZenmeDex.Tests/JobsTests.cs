@@ -77,6 +77,11 @@ namespace ZenmeDex.Tests
                 ClickBeside(form, hint, "Güncelle");
                 Assert.Equal("Dondurmalar", Db.Scalar($"SELECT group_concat(name) FROM {table} WHERE name LIKE 'Dondurma%'"));
                 Assert.Contains("Dondurmalar", Column(list, column));
+
+                // A rename onto a name that is taken is ignored, as a duplicate Ekle is.
+                Type(form, hint, "Buz"); ClickBeside(form, hint, "Ekle");
+                SelectRow(list, column, "Buz"); Type(form, hint, "Dondurmalar"); ClickBeside(form, hint, "Güncelle");
+                Assert.Equal("Buz,Dondurmalar", Db.Scalar($"SELECT group_concat(name) FROM (SELECT name FROM {table} WHERE name IN ('Buz','Dondurmalar') ORDER BY name)"));
             }
         }
 
@@ -150,12 +155,14 @@ namespace ZenmeDex.Tests
         public void SavedCompanyAndReceiptValuesComeBackAndReachTheReceiptAndQuickListNamesAreTheSaleTabs()
         {
             TestDb.Fresh();
-            var values = new Dictionary<string, string> { ["Tabela adı"] = "Deniz Market", ["Telefon"] = "0212 444 55 66", ["Adres"] = "Kadıköy İskele Cd. 5", ["Fiş üst mesajı"] = "Hoş geldiniz", ["58"] = "80" };
+            var values = new Dictionary<string, string> { ["Tabela adı"] = "Deniz Market", ["Telefon"] = "0212 444 55 66", ["Adres"] = "Kadıköy İskele Cd. 5", ["Fiş üst mesajı"] = "Hoş geldiniz", ["İlçe"] = "Kadıköy" };
             using (var form = Host(Settings()))
             {
                 foreach (var v in values) Type(form, v.Key, v.Value);
+                All(form).OfType<ComboBox>().Single(c => c.Items.Contains("80")).SelectedItem = "80"; // Kağıt
                 Assert.Contains(Modals.CloseWhile(() => Click(form, "AYARLARI KAYDET")), s => s.Contains("Kurumsal ayarlar kaydedildi."));
             }
+            Assert.Equal("80", Db.Setting("receipt_width"));
             using (var form = Host(Settings()))
             {
                 foreach (var v in values) Assert.Equal(v.Value, All(form).OfType<TextBox>().Single(t => t.PlaceholderText == v.Key).Text);

@@ -113,15 +113,17 @@ namespace ZenmeDex.Tests
         }
 
         [Fact]
-        public void SavedFiscalIntegrationKeepsItsPrinterRowUnderItsOwnId()
+        public void SavedFiscalIntegrationKeepsItsNoteAndItsPrinterRowUnderItsOwnId()
         {
             TestDb.Fresh();
             using var form = Host(new FiscalSettingsPage());
             Type(form, "Windows yazıcı adı", "PDF");
+            Type(form, "Admin notu / kurulum açıklaması", "Kasa 2 kuruldu");
             All(form).OfType<ComboBox>().Single(c => c.Items.Contains("80")).SelectedItem = "80";
             Modals.CloseWhile(() => Click(form, "Satın Alınan Modülü Kaydet"));
             Assert.Contains(Modals.CloseWhile(() => Click(form, "Seçili Tanımı Güncelle")), s => s.Contains("güncellendi"));
             Assert.Equal(Db.ScalarInt("SELECT MAX(id) FROM fiscal_devices"), Db.ScalarInt("SELECT id FROM receipt_printers WHERE printer_name='PDF' AND paper_width=80"));
+            Assert.Equal("Kasa 2 kuruldu", Column(Grids(form).Single(g => g.Columns.Contains("Not")), "Not")[0]);
         }
 
         static Form Host(Control page)
