@@ -150,11 +150,13 @@ public static class AutoUpdater
     {
         if (string.IsNullOrWhiteSpace(info.DownloadUrl))
             throw new InvalidOperationException("Guncelleme indirme adresi bos.");
+        if (string.IsNullOrWhiteSpace(info.Sha256))
+            throw new InvalidOperationException("Guncelleme dosyasi dogrulanamadi. SHA256 yok. Kurulum iptal edildi.");
 
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("SYMENEX-POS/" + CurrentVersion());
 
-        var data = await http.GetByteArrayAsync(info.DownloadUrl);
+        var data = await http.GetByteArrayAsync(NormalizeHttpUri(info.DownloadUrl, ""));
         if (data.Length == 0)
             throw new InvalidOperationException("Guncelleme dosyasi bos indirildi.");
 
@@ -497,7 +499,7 @@ public static class AutoUpdater
         if (string.IsNullOrWhiteSpace(value)) value = fallback;
         if (!value.Contains("://", StringComparison.Ordinal))
             value = "https://" + value.TrimStart('/');
-        if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
+        if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback)))
             throw new InvalidOperationException("Guncelleme API adresi gecersiz: " + value);
         return uri;
     }

@@ -58,10 +58,11 @@ foreach($i in $items){
     {
         var found=DiscoverUsbDevices();
         string wanted=Db.Setting("beko_usb_pnp_id","");
-        // The saved PnP id wins when it is still present. Otherwise the first discovered device is
-        // used, or null when none are found.
+        // The saved PnP id wins when it is still present. Otherwise the first discovered device whose
+        // name names Beko or Arçelik is used, or null when there is none; any other device (a phone,
+        // a serial adapter) has to be chosen in the setup.
         if(!string.IsNullOrWhiteSpace(wanted)){var dev=found.FirstOrDefault(x=>x.PnpId.Equals(wanted,StringComparison.OrdinalIgnoreCase));if(dev!=null)return dev;}
-        return found.FirstOrDefault();
+        return found.FirstOrDefault(x=>IsBeko(x.Name));
     }
 }
 
@@ -112,9 +113,9 @@ public sealed class BekoUsbFiscalAdapter:IFiscalAdapter
             await File.WriteAllTextAsync(tmp,payload,Encoding.UTF8,ct);
             var psi=new ProcessStartInfo{FileName=bridge,Arguments=$"--device \"{device.PnpId}\" --input \"{tmp}\"",UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true};
             using var p=Process.Start(psi); if(p is null)return new(false,"Beko USB köprüsü başlatılamadı.");
-            // Stdout is read fully before stderr. A bridge that fills the stderr pipe first could
+            // Both streams are read at once, so a bridge that fills the stderr pipe first does not
             // block.
-            string stdout=await p.StandardOutput.ReadToEndAsync(ct); string stderr=await p.StandardError.ReadToEndAsync(ct); await p.WaitForExitAsync(ct);
+            var stdoutRead=p.StandardOutput.ReadToEndAsync(ct); string stderr=await p.StandardError.ReadToEndAsync(ct); string stdout=await stdoutRead; await p.WaitForExitAsync(ct);
             // Exit code 0 is the only success signal. The output from both streams is returned as
             // the response.
             return new(p.ExitCode==0,p.ExitCode==0?"Beko USB işlemi tamamlandı.":"Beko USB köprüsü hata döndürdü.",stdout+stderr);

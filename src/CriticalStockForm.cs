@@ -97,9 +97,10 @@ namespace ZenmeDex
             form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
             form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             main.Controls.Add(form, 0, 1);
-            // Stock and minimum are shown with "N2", so under the current culture they may carry
-            // group and decimal separators that the save handler has to parse back.
-            TextBox stock = Input(Convert.ToDecimal(r["stock"]).ToString("N2")), min = Input(Convert.ToDecimal(r["min_stock"]).ToString("N2"));
+            // Stock and minimum are shown with "N2" in the Turkish format ("1.200,50"), the one the
+            // save handler parses back.
+            CultureInfo tr = CultureInfo.GetCultureInfo("tr-TR");
+            TextBox stock = Input(Convert.ToDecimal(r["stock"]).ToString("N2", tr)), min = Input(Convert.ToDecimal(r["min_stock"]).ToString("N2", tr));
             AddRow(form, 0, "Barkod", Read(Convert.ToString(r["barcode"])), "Kategori", Read(Convert.ToString(r["category"])));
             AddRow(form, 1, "Grup", Read(Convert.ToString(r["group_name"])), "Fiyat", Read(Convert.ToDecimal(r["price"]).ToString("N2")));
             AddRow(form, 2, "Mevcut Stok", stock, "Minimum Stok", min);
@@ -115,10 +116,10 @@ namespace ZenmeDex
             save.Click += (_, _) =>
             {
                 // A text with a comma drops its group dots ("1.200,00"); otherwise dots are turned
-                // into commas, so "2.5" and "2,5" both give 2.5 under a comma-decimal culture. Text
-                // that still fails to parse is saved as 0 rather than rejected.
-                decimal Parse(string t) => decimal.TryParse(t.Contains(',') ? t.Replace(".", "") : t.Replace(".", ","), out decimal v) ? v : 0;
-                decimal s = Parse(stock.Text), mn = Parse(min.Text);
+                // into commas, so "2.5" and "2,5" both give 2.5, the comma being the decimal mark.
+                // Text that still fails to parse, or an empty box, stops here with nothing written.
+                decimal? Parse(string t) => decimal.TryParse(t.Contains(',') ? t.Replace(".", "") : t.Replace(".", ","), NumberStyles.Number, tr, out decimal v) ? v : null;
+                if (Parse(stock.Text) is not decimal s || Parse(min.Text) is not decimal mn) { MessageBox.Show("Geçerli stok ve minimum değeri girin."); return; }
                 // Numbers are written with the invariant culture so SQL always gets a dot decimal,
                 // for example 2.5 and never 2,5.
                 Db.Execute($"UPDATE products SET stock={s.ToString(CultureInfo.InvariantCulture)}, min_stock={mn.ToString(CultureInfo.InvariantCulture)} WHERE barcode='{Esc(barcode)}'");

@@ -59,7 +59,7 @@ namespace ZenmeDex
         {
             int id = Id(customers);
             if (id == 0) { MessageBox.Show("Tahsilat için listeden bir cari seçin."); return; }
-            if (!decimal.TryParse(amount.Text.Replace(".", ","), out var value) || value <= 0) { MessageBox.Show("Tahsilat tutarı sıfırdan büyük bir sayı olmalı."); return; }
+            if (!decimal.TryParse(amount.Text.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("tr-TR"), out var value) || value <= 0) { MessageBox.Show("Tahsilat tutarı sıfırdan büyük bir sayı olmalı."); return; }
             Run(@"UPDATE customers SET balance=balance-@v WHERE id=@id;
 INSERT INTO customer_transactions(customer_id,type,title,amount) VALUES(@id,'payment','Tahsilat',@v);
 INSERT INTO cash(type,title,amount) VALUES('in',@t,@v);", ("@id", id), ("@v", value), ("@t", "Tahsilat - " + Convert.ToString(customers.CurrentRow.Cells["Müşteri"].Value)));

@@ -137,7 +137,7 @@ public class CustomerSelectDialog : Form
         }
 
         Db.Execute(
-            $"INSERT INTO customers(name,phone,balance,active) VALUES('{newName.Text.Replace("'","''")}','{newPhone.Text.Replace("'","''")}',0,1)"
+            $"INSERT INTO customers(name,phone,balance,active) VALUES('{newName.Text.Trim().Replace("'","''")}','{newPhone.Text.Trim().Replace("'","''")}',0,1)"
         );
 
         CustomerName=newName.Text.Trim();

@@ -140,7 +140,7 @@ CREATE TABLE IF NOT EXISTS product_groups(id INTEGER PRIMARY KEY AUTOINCREMENT, 
 
 CREATE TABLE IF NOT EXISTS products(
 id INTEGER PRIMARY KEY AUTOINCREMENT, barcode TEXT UNIQUE, name TEXT, category TEXT DEFAULT '', group_name TEXT DEFAULT '',
-buy REAL DEFAULT 0, price REAL DEFAULT 0, price2 REAL DEFAULT 0, stock REAL DEFAULT 0, vat REAL DEFAULT 20, fast INTEGER DEFAULT 1, min_stock REAL DEFAULT 0, active INTEGER DEFAULT 1, image_path TEXT DEFAULT '', unit TEXT DEFAULT 'Adet', origin TEXT DEFAULT 'Türkiye', stock_code TEXT DEFAULT '', description TEXT DEFAULT '', cloud_owner_license_key TEXT DEFAULT '', product_source TEXT DEFAULT 'local');
+buy REAL DEFAULT 0, price REAL DEFAULT 0, price2 REAL DEFAULT 0, stock REAL DEFAULT 0, vat REAL DEFAULT 20, fast INTEGER DEFAULT 1, min_stock REAL DEFAULT 0, active INTEGER DEFAULT 1, image_path TEXT DEFAULT '', unit TEXT DEFAULT 'Adet', origin TEXT DEFAULT 'Türkiye', stock_code TEXT DEFAULT '', description TEXT DEFAULT '', cloud_owner_license_key TEXT DEFAULT '', product_source TEXT DEFAULT 'local', updated_at TEXT DEFAULT CURRENT_TIMESTAMP);
 
 CREATE TABLE IF NOT EXISTS customers(id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT, phone TEXT, email TEXT DEFAULT '', address TEXT DEFAULT '', balance REAL DEFAULT 0, active INTEGER DEFAULT 1);
 CREATE TABLE IF NOT EXISTS firms(id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT, phone TEXT, tax TEXT, address TEXT DEFAULT '', balance REAL DEFAULT 0, active INTEGER DEFAULT 1);
@@ -313,11 +313,11 @@ v TEXT DEFAULT ''
             try { Execute("UPDATE products SET product_source='cloud' WHERE barcode IN (SELECT barcode FROM cloud_master_products)"); } catch { }
             SafeAlter(c, "sync_queue", "last_error", "TEXT DEFAULT ''");
             SafeAlter(c, "sync_queue", "retry_count", "INTEGER DEFAULT 0");
-            SafeAlter(c, "sync_queue", "updated_at", "TEXT DEFAULT CURRENT_TIMESTAMP");
+            SafeAlter(c, "sync_queue", "updated_at", "TEXT DEFAULT ''");
             SafeAlter(c, "fiscal_queue", "status", "TEXT DEFAULT 'pending'");
             SafeAlter(c, "fiscal_queue", "response", "TEXT DEFAULT ''");
             SafeAlter(c, "fiscal_queue", "sent_at", "TEXT DEFAULT ''");
-            string[] addFiscal = { "provider TEXT DEFAULT ''", "username TEXT DEFAULT ''", "password TEXT DEFAULT ''", "scenario TEXT DEFAULT 'EARSIV'", "device_key TEXT DEFAULT ''", "module_status TEXT DEFAULT 'Satın Alındı / Kurulacak'", "admin_note TEXT DEFAULT ''", "last_test_status TEXT DEFAULT ''", "last_test_at TEXT DEFAULT ''", "updated_at TEXT DEFAULT CURRENT_TIMESTAMP" };
+            string[] addFiscal = { "provider TEXT DEFAULT ''", "username TEXT DEFAULT ''", "password TEXT DEFAULT ''", "scenario TEXT DEFAULT 'EARSIV'", "device_key TEXT DEFAULT ''", "module_status TEXT DEFAULT 'Satın Alındı / Kurulacak'", "admin_note TEXT DEFAULT ''", "last_test_status TEXT DEFAULT ''", "last_test_at TEXT DEFAULT ''", "updated_at TEXT DEFAULT ''" };
             foreach (var col in addFiscal) { var p = col.Split(' ', 2); SafeAlter(c, "fiscal_devices", p[0], p[1]); }
             using (var cmd = c.CreateCommand())
             {
@@ -818,7 +818,7 @@ ON CONFLICT(license_key,barcode) DO UPDATE SET price=@price,stock=@stock,dirty=1
             Db.SafeAddColumn("products", "min_stock", "REAL DEFAULT 5");
             Db.SafeAddColumn("products", "brand", "TEXT DEFAULT ''");
             Db.SafeAddColumn("products", "cloud_id", "TEXT DEFAULT ''");
-            Db.SafeAddColumn("products", "updated_at", "TEXT DEFAULT CURRENT_TIMESTAMP");
+            Db.SafeAddColumn("products", "updated_at", "TEXT DEFAULT ''");
             Db.SafeAddColumn("fiscal_devices", "device_key", "TEXT DEFAULT ''");
             Db.SafeAddColumn("fiscal_devices", "api_key", "TEXT DEFAULT ''");
             Db.SafeAddColumn("fiscal_devices", "vkn_tckn", "TEXT DEFAULT ''");
@@ -832,7 +832,7 @@ ON CONFLICT(license_key,barcode) DO UPDATE SET price=@price,stock=@stock,dirty=1
             Db.SafeAddColumn("fiscal_devices", "admin_note", "TEXT DEFAULT ''");
             Db.SafeAddColumn("fiscal_devices", "last_test_status", "TEXT DEFAULT ''");
             Db.SafeAddColumn("fiscal_devices", "last_test_at", "TEXT DEFAULT ''");
-            Db.SafeAddColumn("fiscal_devices", "updated_at", "TEXT DEFAULT CURRENT_TIMESTAMP");
+            Db.SafeAddColumn("fiscal_devices", "updated_at", "TEXT DEFAULT ''");
             Db.SafeAddColumn("held_sales", "customer", "TEXT DEFAULT ''");
             Db.SafeAddColumn("held_sales", "note", "TEXT DEFAULT ''");
             Db.SafeAddColumn("held_sales", "created_at", "TEXT DEFAULT CURRENT_TIMESTAMP");

@@ -285,7 +285,7 @@ namespace ZenmeDex
             Db.SafeAddColumn("fiscal_devices", "last_test_at", "TEXT DEFAULT ''");
             // For rows that existed before this column was added, updated_at only carries whatever
             // value the column addition gives them. Insert and update set it explicitly.
-            Db.SafeAddColumn("fiscal_devices", "updated_at", "TEXT DEFAULT CURRENT_TIMESTAMP");
+            Db.SafeAddColumn("fiscal_devices", "updated_at", "TEXT DEFAULT ''");
         }
 
         private void LoadGrid()

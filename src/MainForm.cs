@@ -706,15 +706,14 @@ namespace ZenmeDex
 
         void ShowPage(UserControl page, Button? button)
         {
-            // Clearing removes the old page from the panel without disposing it; each menu click
-            // builds a new page instance.
+            // Each menu click builds a new page instance, so the old page is disposed as it is
+            // removed from the panel.
+            foreach (Control old in content.Controls.Cast<Control>().ToList()) old.Dispose();
             content.Controls.Clear();
             page.Dock = DockStyle.Fill;
             content.Controls.Add(page);
-            // The page's Tag is used as its title; when Tag is null, Convert.ToString returns an
-            // empty string rather than null, so the heading becomes blank and the "Ana Panel"
-            // fallback is not reached.
-            title.Text = Convert.ToString(page.Tag) ?? "Ana Panel";
+            // The page's Tag is used as its title; when Tag is null, the heading is "Ana Panel".
+            title.Text = page.Tag?.ToString() ?? "Ana Panel";
             sub.Text = Db.Setting("company_trade_title", "Ticari satış, stok ve kasa yönetimi");
             if (button != null) SetActiveNav(button);
         }
@@ -734,10 +733,11 @@ namespace ZenmeDex
                 {
                     try
                     {
-                        // The sale window is restored to normal size so that this window,
-                        // maximized and brought forward, becomes visible above it; any exception
-                        // while switching windows is swallowed so it cannot end the app.
-                        saleWindow.WindowState = FormWindowState.Normal;
+                        // The sale window is minimized, as an owned window always stays above
+                        // this one, so that this window, maximized and brought forward, becomes
+                        // visible; any exception while switching windows is swallowed so it cannot
+                        // end the app.
+                        saleWindow.WindowState = FormWindowState.Minimized;
                         WindowState = FormWindowState.Maximized;
                         Show();
                         Activate();

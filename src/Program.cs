@@ -62,7 +62,7 @@ public class PurchaseInvoiceForm : Form
         for(int i=0;i<3;i++)head.RowStyles.Add(new RowStyle(SizeType.Absolute,38));
         main.Controls.Add(head,0,1);
         var no=Input("Fatura no"); var firm=Input("Firma"); var total=Input("0"); var note=Input("Not");
-        if(id>0){var dr=Db.Table("SELECT * FROM purchase_invoices WHERE id="+id); if(dr.Rows.Count>0){var r=dr.Rows[0];no.Text=Convert.ToString(r["invoice_no"]);firm.Text=Convert.ToString(r["firm"]);total.Text=Convert.ToDecimal(r["total"]).ToString("N2");note.Text=Convert.ToString(r["note"]);}}
+        if(id>0){var dr=Db.Table("SELECT * FROM purchase_invoices WHERE id="+id); if(dr.Rows.Count>0){var r=dr.Rows[0];no.Text=Convert.ToString(r["invoice_no"]);firm.Text=Convert.ToString(r["firm"]);total.Text=Convert.ToDecimal(r["total"]).ToString("N2",System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));note.Text=Convert.ToString(r["note"]);}}
         AddRow(head,0,"Fatura No",no,"Tedarikçi",firm);
         AddRow(head,1,"Toplam",total,"Not",note);
         var g=Grid();
@@ -72,7 +72,7 @@ public class PurchaseInvoiceForm : Form
         var kapat=Btn("Kapat",Slate); kapat.Click+=(_,_)=>f.Close();
         var kaydet=Btn("Kaydet",Green); kaydet.Click+=(_,_)=>{var totalText=total.Text??"";
             totalText=totalText.Contains(',')?totalText.Replace(".",""):totalText.Replace(".",",");
-            decimal val=decimal.TryParse(totalText ,out var p)?p:0;
+            if(!decimal.TryParse(totalText,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.GetCultureInfo("tr-TR"),out var val)&&totalText.Trim()!=""){MessageBox.Show("Geçerli bir toplam tutar girin.");total.Focus();return;}
             if(id==0)Db.Execute($"INSERT INTO purchase_invoices(invoice_no,firm,total,note) VALUES('{Esc(no.Text)}','{Esc(firm.Text)}',{val.ToString(System.Globalization.CultureInfo.InvariantCulture)},'{Esc(note.Text)}')");
             else Db.Execute($"UPDATE purchase_invoices SET invoice_no='{Esc(no.Text)}',firm='{Esc(firm.Text)}',total={val.ToString(System.Globalization.CultureInfo.InvariantCulture)},note='{Esc(note.Text)}' WHERE id={id}");
             LoadData(); MessageBox.Show("Alış faturası kaydedildi."); f.Close();};

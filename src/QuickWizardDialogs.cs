@@ -181,11 +181,11 @@ public class PartialPaymentDialog : Form
     private Button B(string text,Color color){var b=new Button{Text=text,Dock=DockStyle.Fill,BackColor=color,ForeColor=Color.White,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",10,FontStyle.Bold),Margin=new Padding(6,10,0,10)};b.FlatAppearance.BorderSize=0;return b;}
 
     /// <summary>
-    /// A typed dot is turned into a comma before parsing, so "12.50" and "12,50" are read alike
-    /// under a comma-decimal culture. Text that does not parse counts as 0, and negative amounts
+    /// A typed dot is turned into a comma before parsing, so "12.50" and "12,50" are read alike,
+    /// the comma being the decimal mark. Text that does not parse counts as 0, and negative amounts
     /// are clamped to 0.
     /// </summary>
-    private decimal D(TextBox t)=>decimal.TryParse((t.Text??"").Replace(".",","),out decimal v)?Math.Max(0,v):0;
+    private decimal D(TextBox t)=>decimal.TryParse((t.Text??"").Replace(".",","),System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.GetCultureInfo("tr-TR"),out decimal v)?Math.Max(0,v):0;
     private void Recalc()
     {
         PaidTotal=D(cash)+D(pos)+D(eft)+D(meal)+D(other);

@@ -149,8 +149,9 @@ public class ReceiptForm:Form
             if(string.IsNullOrWhiteSpace(line)) continue;
             // These lines are skipped because the header and totals blocks already print the
             // company name, sale number, total and payment. Matching is a case-insensitive prefix
-            // test, so any item line that starts with one of these words is dropped as well.
-            if(line.StartsWith(company,StringComparison.OrdinalIgnoreCase) || line.StartsWith("Satış No",StringComparison.OrdinalIgnoreCase) || line.StartsWith("TOPLAM",StringComparison.OrdinalIgnoreCase) || line.StartsWith("ÖDEME",StringComparison.OrdinalIgnoreCase) || line.StartsWith("ÖDENEN",StringComparison.OrdinalIgnoreCase) || line.StartsWith("---",StringComparison.OrdinalIgnoreCase)) continue;
+            // test, so any item line that starts with one of these words is dropped as well. An empty
+            // company name matches no line.
+            if((company.Length>0 && line.StartsWith(company,StringComparison.OrdinalIgnoreCase)) || line.StartsWith("Satış No",StringComparison.OrdinalIgnoreCase) || line.StartsWith("TOPLAM",StringComparison.OrdinalIgnoreCase) || line.StartsWith("ÖDEME",StringComparison.OrdinalIgnoreCase) || line.StartsWith("ÖDENEN",StringComparison.OrdinalIgnoreCase) || line.StartsWith("---",StringComparison.OrdinalIgnoreCase)) continue;
             sb.AppendLine(Fit(line,width));
         }
         sb.AppendLine(new string('-',width));

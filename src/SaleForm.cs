@@ -254,7 +254,7 @@ WHERE g.group_id=@g AND IFNULL(g.active,1)=1 AND p.active=1 AND p.fast=1 ORDER B
         {
             var l = Selected; if (l == null) return;
             string t = Interaction.InputBox("Yeni miktarı girin:", "Miktar Değiştir", l.Qty.ToString("0.###"));
-            if (!decimal.TryParse((t ?? "").Replace(".", ","), out decimal v) || v <= 0) return;
+            if (!decimal.TryParse((t ?? "").Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("tr-TR"), out decimal v) || v <= 0) return;
             if (!StockOk(l.Barcode, l.Name, cart.Where(x => x.Barcode == l.Barcode && x != l).Sum(x => x.Qty) + v)) return;
             l.Qty = v; RefreshCart(); barcode.Focus();
         }

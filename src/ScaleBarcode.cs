@@ -90,6 +90,8 @@ public static class ScaleBarcodeParser
     private static decimal ReadDecimal(string key, decimal fallback) =>
         decimal.TryParse(
             Db.Setting(key, fallback.ToString()).Replace('.', ','),
+            System.Globalization.NumberStyles.Number,
+            System.Globalization.CultureInfo.GetCultureInfo("tr-TR"),
             out var v
         )
             ? v

@@ -15,7 +15,7 @@ internal class SettingsPage : PageBase
     /// <summary>
     /// Fixed-height title row of 64 px, a tab area that takes the rest, and a 74 px action bar. The
     /// action buttons call Save(false) before any cloud call, so the cloud client always works from
-    /// stored settings.
+    /// stored settings; when Save refuses the API address, no cloud call is made.
     /// </summary>
     public SettingsPage()
     {
@@ -52,15 +52,15 @@ internal class SettingsPage : PageBase
         // Save(false) runs first so the cloud client sees the values currently on screen without a
         // confirmation box. Provisioning can write a new licence key, company code and token into
         // settings. LoadSettings therefore runs after the await, so the read-only boxes show them.
-        var refresh=Btn("LİSANSI YENİLE",Green); refresh.Dock=DockStyle.Fill; refresh.Click+=async(_,_)=>{Save(false); MessageBox.Show(await CloudSyncClient.RefreshProvisionAsync(),"Lisansı Panelden Yenile"); LoadSettings(); UpdateStatusLabels();};
+        var refresh=Btn("LİSANSI YENİLE",Green); refresh.Dock=DockStyle.Fill; refresh.Click+=async(_,_)=>{if(!Save(false))return; MessageBox.Show(await CloudSyncClient.RefreshProvisionAsync(),"Lisansı Panelden Yenile"); LoadSettings(); UpdateStatusLabels();};
         // The pull only needs the saved API address and token, so the form is not reloaded
         // afterwards; only the status cards refresh.
-        var pull=Btn("BULUTTAN ÇEK",Teal); pull.Dock=DockStyle.Fill; pull.Click+=async(_,_)=>{Save(false); MessageBox.Show(await CloudSyncClient.PullProductsAsync(),"Buluttan Çek"); UpdateStatusLabels();};
-        var push=Btn("BULUTA GÖNDER",Color.FromArgb(20,184,166)); push.Dock=DockStyle.Fill; push.Click+=async(_,_)=>{Save(false); MessageBox.Show(await CloudSyncClient.PushDirtyClientProductsAsync(),"Buluta Gönder"); UpdateStatusLabels();};
+        var pull=Btn("BULUTTAN ÇEK",Teal); pull.Dock=DockStyle.Fill; pull.Click+=async(_,_)=>{if(!Save(false))return; MessageBox.Show(await CloudSyncClient.PullProductsAsync(),"Buluttan Çek"); UpdateStatusLabels();};
+        var push=Btn("BULUTA GÖNDER",Color.FromArgb(20,184,166)); push.Dock=DockStyle.Fill; push.Click+=async(_,_)=>{if(!Save(false))return; MessageBox.Show(await CloudSyncClient.PushDirtyClientProductsAsync(),"Buluta Gönder"); UpdateStatusLabels();};
         // The steps run one after another: licence check, then push of locally changed products,
         // then pull. Pushing before pulling sends local edits before the cloud copy is downloaded.
         // The three result texts are shown together in one box, separated by blank lines.
-        var combined=Btn("SENKRONİZE ET",Dark); combined.Dock=DockStyle.Fill; combined.Click+=async(_,_)=>{Save(false); var l=await CloudSyncClient.LicenseCheckAsync(); var push2=await CloudSyncClient.PushDirtyClientProductsAsync(); var pull2=await CloudSyncClient.PullProductsAsync(); UpdateStatusLabels(); MessageBox.Show(l+"\n\n"+push2+"\n\n"+pull2,"Senkronize Et");};
+        var combined=Btn("SENKRONİZE ET",Dark); combined.Dock=DockStyle.Fill; combined.Click+=async(_,_)=>{if(!Save(false))return; var l=await CloudSyncClient.LicenseCheckAsync(); var push2=await CloudSyncClient.PushDirtyClientProductsAsync(); var pull2=await CloudSyncClient.PullProductsAsync(); UpdateStatusLabels(); MessageBox.Show(l+"\n\n"+push2+"\n\n"+pull2,"Senkronize Et");};
         var save=Btn("AYARLARI KAYDET",Red); save.Dock=DockStyle.Fill; save.Click+=(_,_)=>Save(true);
         actions.Controls.Add(refresh,1,0); actions.Controls.Add(pull,2,0); actions.Controls.Add(push,3,0); actions.Controls.Add(combined,4,0); actions.Controls.Add(save,5,0);
         layout.Controls.Add(actions,0,2);
@@ -353,9 +353,9 @@ Ana Hizmet: Çerkezköy Web Tasarım, Yazılım ve Ticari Otomasyon"};
     /// printer, checkbox and licence-mode keys are written first. Only then is the cloud API
     /// address checked. If that address fails to normalise, the method returns at that point: the
     /// earlier keys stay saved, but the API address, the fiscal fields and the licenses row are not
-    /// written. No status refresh or confirmation follows.
+    /// written. No status refresh or confirmation follows, and false is returned.
     /// </summary>
-    void Save(bool showMessage)
+    bool Save(bool showMessage)
     {
         Db.Set("company",company.Text.Trim()); Db.Set("company_trade_title",tradeTitle.Text.Trim()); Db.Set("company_tax_office",taxOffice.Text.Trim()); Db.Set("company_tax_no",taxNo.Text.Trim()); Db.Set("company_mersis",mersis.Text.Trim()); Db.Set("company_phone",phone.Text.Trim()); Db.Set("company_email",email.Text.Trim()); Db.Set("company_website",website.Text.Trim()); Db.Set("company_address",address.Text.Trim()); Db.Set("company_city",city.Text.Trim()); Db.Set("company_district",district.Text.Trim()); Db.Set("branch_name",branch.Text.Trim());
         // The receipt_width key comes from the width box, which a Kağıt choice fills. Each checkbox is
@@ -367,7 +367,7 @@ Ana Hizmet: Çerkezköy Web Tasarım, Yazılım ve Ticari Otomasyon"};
         // The normalised address is written both as the current and as the default API URL.
         // LoadSettings falls back to the default key when cloud_api_url is missing. SaveLicenseRow
         // runs after the settings writes, so it reads the values just stored.
-        if(!CloudSyncClient.TryNormalizeApiBaseUrl(cloudApiUrl.Text,out string apiBaseUrl,out string apiUrlMessage)){MessageBox.Show(apiUrlMessage,"Bulut API Adresi",MessageBoxButtons.OK,MessageBoxIcon.Warning);cloudApiUrl.Focus();return;} cloudApiUrl.Text=apiBaseUrl; Db.Set("cloud_api_url",apiBaseUrl); Db.Set("default_cloud_api_url",apiBaseUrl); Db.Set("fiscal_type",fiscalType.Text); Db.Set("fiscal_connection",fiscalConnection.Text); Db.Set("fiscal_brand",fiscalBrand.Text.Trim()); Db.Set("fiscal_model",fiscalModel.Text.Trim()); Db.Set("fiscal_ip",fiscalIp.Text.Trim()); Db.Set("fiscal_port",fiscalPort.Text.Trim()); SaveLicenseRow(); UpdateStatusLabels(); if(showMessage)MessageBox.Show("Kurumsal ayarlar kaydedildi.","Ayarlar");
+        if(!CloudSyncClient.TryNormalizeApiBaseUrl(cloudApiUrl.Text,out string apiBaseUrl,out string apiUrlMessage)){MessageBox.Show(apiUrlMessage,"Bulut API Adresi",MessageBoxButtons.OK,MessageBoxIcon.Warning);cloudApiUrl.Focus();return false;} cloudApiUrl.Text=apiBaseUrl; Db.Set("cloud_api_url",apiBaseUrl); Db.Set("default_cloud_api_url",apiBaseUrl); Db.Set("fiscal_type",fiscalType.Text); Db.Set("fiscal_connection",fiscalConnection.Text); Db.Set("fiscal_brand",fiscalBrand.Text.Trim()); Db.Set("fiscal_model",fiscalModel.Text.Trim()); Db.Set("fiscal_ip",fiscalIp.Text.Trim()); Db.Set("fiscal_port",fiscalPort.Text.Trim()); SaveLicenseRow(); UpdateStatusLabels(); if(showMessage)MessageBox.Show("Kurumsal ayarlar kaydedildi.","Ayarlar"); return true;
     }
     /// <summary>
     /// Upserts a single licenses row that always has id 1. A second save overwrites that row rather
@@ -408,7 +408,7 @@ Ana Hizmet: Çerkezköy Web Tasarım, Yazılım ve Ticari Otomasyon"};
     /// </summary>
     async void TestLicense()
     {
-        Save(false);
+        if(!Save(false))return;
         string result=await CloudSyncClient.RefreshProvisionAsync();
         LoadSettings(); UpdateStatusLabels();
         MessageBox.Show(result,"Lisansı Panelden Yenile");
@@ -418,7 +418,7 @@ Ana Hizmet: Çerkezköy Web Tasarım, Yazılım ve Ticari Otomasyon"};
     /// </summary>
     async void CloudSyncProducts()
     {
-        Save(false);
+        if(!Save(false))return;
         MessageBox.Show(await CloudSyncClient.PullProductsAsync(),"Buluttan Çek");
         UpdateStatusLabels();
     }

@@ -82,9 +82,9 @@ namespace ZenmeDex
         {
             string barcode = SelectedBarcode();
             if (barcode == "") { MessageBox.Show("Ürün seçin."); return; }
-            // Dots become commas before parsing, so "12.5" and "12,5" are read the same under a
-            // comma-decimal culture; unparsable input stops here with nothing written.
-            if (!decimal.TryParse(actual.Text.Replace(".", ","), out decimal counted)) { MessageBox.Show("Geçerli sayım miktarı girin."); return; }
+            // Dots become commas before parsing, which reads the comma as the decimal mark, so
+            // "12.5" and "12,5" are read the same; unparsable input stops here with nothing written.
+            if (!decimal.TryParse(actual.Text.Replace(".", ","), NumberStyles.Number, CultureInfo.GetCultureInfo("tr-TR"), out decimal counted)) { MessageBox.Show("Geçerli sayım miktarı girin."); return; }
             DataTable p = Db.Table("SELECT stock,name FROM products WHERE barcode='" + Esc(barcode) + "' LIMIT 1");
             if (p.Rows.Count == 0) return;
             // System stock is read fresh from the database rather than from the grid, so the

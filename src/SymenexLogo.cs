@@ -11,8 +11,8 @@ namespace ZenmeDex
         {
             // Get throws on malformed base64, and only PictureBox catches it.
             byte[] b = Convert.FromBase64String(LogoBase64);
-            using var ms = new MemoryStream(b);
-            return Image.FromStream(ms);
+            // The stream stays open for the image's lifetime, as GDI+ reads from it when drawing.
+            return Image.FromStream(new MemoryStream(b));
         }
 
         public static PictureBox PictureBox(PictureBoxSizeMode mode = PictureBoxSizeMode.Zoom)

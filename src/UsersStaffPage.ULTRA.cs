@@ -207,10 +207,11 @@ public class UsersStaffPage : PageBase
                 }
                 else
                 {
-                    // Id 1 is the main administrator. Demoting it is refused here, before any
-                    // parameter is bound, so nothing is written. PassiveUser and DeleteUser guard
-                    // the same id.
+                    // Id 1 is the main administrator. Demoting or deactivating it is refused here,
+                    // before any parameter is bound, so nothing is written. PassiveUser and
+                    // DeleteUser guard the same id.
                     if(selectedId==1 && RoleValue()!="admin"){ MessageBox.Show("Ana yönetici tipi değiştirilemez."); return; }
+                    if(selectedId==1 && !active.Checked){ MessageBox.Show("Ana yönetici hesabı pasife alınamaz."); return; }
                     // "SELECT @id" makes ExecuteScalar return the edited id, so both branches hand
                     // SavePermissions a user id the same way.
                     if(string.IsNullOrWhiteSpace(pass.Text)) cmd.CommandText="UPDATE users SET code=@code,name=@name,role=@role,phone=@phone,email=@email,active=@active,license_key=@license,source='local' WHERE id=@id; SELECT @id;";

@@ -32,6 +32,8 @@ namespace StandIn
         public string UpdateVersion { get; private set; } = "";
         public string UpdateSha256 { get; private set; } = "";
         public string BaseUrl => "http://127.0.0.1:" + Port;
+        /// <summary>False leaves the SHA-256 out of the update answer, as a feed that gives none.</summary>
+        public bool AnnounceHash { get; set; } = true;
         /// <summary>Every fiscal payload accepted, REST and TCP alike, in the order received.</summary>
         public ConcurrentQueue<string> FiscalPayloads { get; } = new ConcurrentQueue<string>();
         /// <summary>One line per request; the command line prints them.</summary>
@@ -130,7 +132,7 @@ namespace StandIn
                 title = "Sürüm " + UpdateVersion,
                 notes = "Yerel güncelleme paketi (" + new FileInfo(zipPath).Length + " bayt).",
                 download_url = BaseUrl + "/download/update.zip",
-                sha256 = UpdateSha256,
+                sha256 = AnnounceHash ? UpdateSha256 : "",
                 force_update = false
             };
         }

@@ -87,8 +87,11 @@ namespace ZenmeDex.Tests
             Assert.Equal("0", Db.Setting("receipt_show_phone"));
             Assert.Equal("1", Db.Setting("receipt_show_company"));
 
+            // With no company name, the sale's lines are still printed.
+            Db.Set("company", "");
             using var receipt = new ReceiptForm("Ekmek x1  10,00", "S-1", 10m, 0m, "Nakit", false);
             string text = All(receipt).OfType<RichTextBox>().Single().Text;
+            Assert.Contains("Ekmek x1", text);
             Assert.DoesNotContain("Tel:", text);
             Assert.Contains("Yasal not denemesi", text);
             Assert.DoesNotContain("Bu çıktı bilgi fişidir.", text);

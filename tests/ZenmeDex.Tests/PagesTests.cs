@@ -110,6 +110,15 @@ namespace ZenmeDex.Tests
             Assert.True(Db.Login("200", "4321"));
             var keys = new[] { "can_sale", "can_products", "can_stock", "can_customers", "can_reports", "can_settings", "can_fiscal", "can_backup" };
             Assert.Equal(new[] { "1", "1", "0", "1", "0", "0", "0", "1" }, keys.Select(k => Db.Setting("current_perm_" + k)));
+
+            // The main administrator, chosen in the list and saved with Aktif unticked, stays active.
+            Assert.True(Db.Login("12", "1234", "admin"));
+            var grid = Grids(form).Single();
+            SelectRow(grid, "Kod", "12");
+            typeof(DataGridView).GetMethod("OnCellClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, grid.CurrentRow.Index) });
+            All(form).OfType<CheckBox>().Single(c => c.Text == "Aktif").Checked = false;
+            Assert.Contains(Modals.CloseWhile(() => Click(form, "Kaydet / Güncelle")), s => s.Contains("Ana yönetici hesabı pasife alınamaz."));
+            Assert.Equal(1, Db.ScalarInt("SELECT active FROM users WHERE id=1"));
         }
 
         [Fact]

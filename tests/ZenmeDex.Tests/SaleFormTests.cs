@@ -95,15 +95,31 @@ namespace ZenmeDex.Tests
             {
                 var boxes = All(d).OfType<TextBox>().Where(t => !(t.Parent is DataGridView)).ToList();
                 if (d is PartialPaymentDialog) { boxes[0].Text = "30"; Btn(d, "Ödemeyi Tamamla").PerformClick(); return true; }
-                // A new customer typed with a space at the end still gets the share on their balance.
+                // A new customer typed with a space at the end is stored without it and gets the share on their balance.
                 if (d is CustomerSelectDialog) { boxes[1].Text = "Ayşe "; boxes[2].Text = "555"; Btn(d, "EKLE / KULLAN").PerformClick(); return true; }
                 return false;
             });
             var sale = Db.Table("SELECT * FROM sales").Rows[0];
             Assert.Equal(("Parçalı", "Ayşe", 30.0, 70.0), ((string)sale["pay_type"], (string)sale["customer"], (double)sale["paid"], (double)sale["remain"]));
-            Assert.Equal(70m, Num("SELECT balance FROM customers WHERE name='Ayşe '"));
-            Assert.Equal(70m, Num("SELECT t.amount FROM customer_transactions t JOIN customers c ON c.id=t.customer_id WHERE c.name='Ayşe '"));
+            Assert.Equal(70m, Num("SELECT balance FROM customers WHERE name='Ayşe'"));
+            Assert.Equal(70m, Num("SELECT t.amount FROM customer_transactions t JOIN customers c ON c.id=t.customer_id WHERE c.name='Ayşe'"));
             Assert.Equal(30m, Num("SELECT amount FROM cash"));
+        }
+
+        [Fact]
+        public void OtherPaymentRefusesAnUnreadableAmountAndTakesTheShownTotalOnADotDecimalMachine()
+        {
+            TestDb.Fresh();
+            Product("8690000000059", "Çay", 22.5m, 5m);
+            using var f = Open();
+            Scan(f, "8690000000059");
+            TextBox Amount(Form d) => All(d).OfType<TextBox>().First(t => t.Parent is TableLayoutPanel);
+            List<string> seen = null;
+            DotDecimalCulture.Run(() => seen = Modals.Steps(() => Btn(f, "DİĞER").PerformClick(), "Diğer Ödeme", "Tamamla",
+                d => Amount(d).Text = "22,5x", d => Amount(d).Text = "22.5"));
+            Assert.Contains(seen, s => s.Contains("Geçerli bir tutar girin."));
+            var sale = Db.Table("SELECT * FROM sales").Rows.Cast<System.Data.DataRow>().Single();
+            Assert.Equal((22.5, 0.0), ((double)sale["paid"], (double)sale["remain"]));
         }
 
         [Fact]

@@ -34,6 +34,21 @@ namespace ZenmeDex.Tests
             using (var web = new System.Net.WebClient())
             using (var sha = SHA256.Create())
                 Assert.Equal(server.UpdateSha256, Hex(sha.ComputeHash(web.DownloadData(server.BaseUrl + "/download/update.zip"))));
+
+            // Kontrol Et ve Kur installs nothing from a feed that gives no SHA-256.
+            server.AnnounceHash = false;
+            bool answered = false;
+            var install = Modals.CloseWhile(() => { All(form).OfType<Button>().Single(b => b.Text == "Kontrol Et ve Kur").PerformClick(); WaitFor(() => answered); }, f =>
+            {
+                if (f.Text == "SYMENEX POS Guvenli Guncelleme") { f.DialogResult = DialogResult.Yes; return true; }
+                answered = true; return false;
+            });
+            Assert.Contains(install, s => s.Contains("SHA256 yok"));
+            // An update address on plain HTTP is refused unless it is on this machine.
+            Db.Set("update_api_url", "http://updates.example/api/update_check.php");
+            var refused = AutoUpdater.GetUpdateInfoAsync();
+            WaitFor(() => refused.IsCompleted);
+            Assert.IsType<System.InvalidOperationException>(refused.Exception?.InnerException);
         }
 
         [Fact]
@@ -113,6 +128,13 @@ namespace ZenmeDex.Tests
             System.Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
             try
             {
+                // With no device chosen, a phone listed alone is not taken for the register.
+                var phone = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zenmedex-phone-bin")).FullName;
+                File.WriteAllText(Path.Combine(phone, "powershell.exe"), "#!/bin/sh\necho 'Galaxy Android ADB Interface|USB\\VID_04E8&PID_6860\\R58N|'\n");
+                Process.Start("chmod", "+x " + Path.Combine(phone, "powershell.exe")).WaitForExit();
+                System.Environment.SetEnvironmentVariable("PATH", phone + Path.PathSeparator + path);
+                Assert.Null(BekoIntegration.FindConfiguredOrFirst());
+                System.Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
                 var device = BekoIntegration.DiscoverUsbDevices().Single();
                 Assert.Equal("COM7", device.ComPort);
                 Db.Set("fiscal_brand", "Beko");

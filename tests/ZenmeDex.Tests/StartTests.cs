@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using ZenmeDex;
 
@@ -15,9 +17,17 @@ namespace ZenmeDex.Tests
             Assert.Equal("1", Db.Setting("current_user_id"));
             Assert.Equal("admin", Db.Setting("current_user_role"));
             Assert.Equal("1", Db.Setting("current_perm_can_settings"));
+            Db.Set("update_api_url", "http://127.0.0.1:9/api/update_check.php");
             using var main = new MainForm();
-            Assert.NotNull(main);
+            main.Show(); Application.DoEvents();
+            // Opening a page again disposes the page that it replaces.
+            var first = All(main).OfType<DashboardPage>().Single();
+            All(main).OfType<Button>().First(b => b.Text.EndsWith("Ana Panel")).PerformClick();
+            Assert.True(first.IsDisposed);
+            Assert.False(All(main).OfType<DashboardPage>().Single().IsDisposed);
         }
+
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
         [Fact]
         public void PasswordHasherRules()

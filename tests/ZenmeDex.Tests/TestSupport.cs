@@ -62,6 +62,37 @@ namespace ZenmeDex.Tests
             public override void Post(System.Threading.SendOrPostCallback d, object state) => queue.Enqueue((d, state));
         }
 
+        /// <summary>
+        /// Opens a dialog titled title through open, and runs each step in it before clicking button; the next
+        /// step waits until the message that the click gave is closed.
+        /// </summary>
+        public static List<string> Steps(System.Action open, string title, string button, params System.Action<Form>[] steps)
+        {
+            int next = 0; bool waiting = false;
+            return CloseWhile(open, f =>
+            {
+                if (f.Text != title) { waiting = false; return false; }
+                if (waiting) return true;
+                if (next == steps.Length) return false;
+                steps[next++](f); waiting = true;
+                f.BeginInvoke(new System.Action(() => All(f).OfType<Button>().First(b => b.Text == button).PerformClick()));
+                return true;
+            });
+        }
+
         static IEnumerable<string> AllText(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x.Text }.Concat(AllText(x)));
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+    }
+
+    /// <summary>Runs an action under en-US, whose decimal mark is a dot, as on a machine set up that way.</summary>
+    public static class DotDecimalCulture
+    {
+        public static void Run(System.Action action)
+        {
+            var previous = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+            try { action(); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = previous; }
+        }
     }
 }
