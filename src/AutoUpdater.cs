@@ -165,12 +165,9 @@ public static class AutoUpdater
         var zipPath = Path.Combine(workDir, "update.zip");
         await File.WriteAllBytesAsync(zipPath, data);
 
-        if (!string.IsNullOrWhiteSpace(info.Sha256))
-        {
-            var actual = Sha256File(zipPath);
-            if (!actual.Equals(info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException("Guncelleme dosyasi dogrulanamadi. SHA256 uyusmuyor. Kurulum iptal edildi.");
-        }
+        var actual = Sha256File(zipPath);
+        if (!actual.Equals(info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException("Guncelleme dosyasi dogrulanamadi. SHA256 uyusmuyor. Kurulum iptal edildi.");
 
         ValidateProgramUpdateZip(zipPath);
 
