@@ -18,10 +18,10 @@ namespace ZenmeDex
             const string today = "FROM sales WHERE status<>'cancelled' AND date(created_at)=date('now','localtime')";
             var stats = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, BackColor = Soft, Padding = new Padding(8) };
             for (int i = 0; i < 5; i++) stats.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 20));
-            stats.Controls.Add(Stat("Bugünkü Ciro", Db.ScalarDecimal("SELECT IFNULL(SUM(total),0) " + today).ToString("N2"), "₺", km), 0, 0);
-            stats.Controls.Add(Stat("Bugünkü Satış", Db.ScalarInt("SELECT COUNT(*) " + today).ToString(), "fiş", ko), 1, 0);
-            stats.Controls.Add(Stat("Aktif Ürün", Db.ScalarInt("SELECT COUNT(*) FROM products WHERE active=1").ToString(), "ürün", kl), 2, 0);
-            stats.Controls.Add(Stat("Kritik Stok", Db.ScalarInt("SELECT COUNT(*) FROM products WHERE active=1 AND stock<=min_stock").ToString(), "ürün", kn), 3, 0);
+            stats.Controls.Add(Stat("Bugünkü Ciro", Db.ScalarDecimal("SELECT IFNULL(SUM(total),0) " + today).ToString("N2"), "₺", Green), 0, 0);
+            stats.Controls.Add(Stat("Bugünkü Satış", Db.ScalarInt("SELECT COUNT(*) " + today).ToString(), "fiş", Purple), 1, 0);
+            stats.Controls.Add(Stat("Aktif Ürün", Db.ScalarInt("SELECT COUNT(*) FROM products WHERE active=1").ToString(), "ürün", Sky), 2, 0);
+            stats.Controls.Add(Stat("Kritik Stok", Db.ScalarInt("SELECT COUNT(*) FROM products WHERE active=1 AND stock<=min_stock").ToString(), "ürün", Red), 3, 0);
             stats.Controls.Add(Stat("Cari Bakiye", Db.ScalarDecimal("SELECT IFNULL(SUM(balance),0) FROM customers").ToString("N2"), "₺", Orange), 4, 0);
             l.Controls.Add(stats, 0, 1);
 
@@ -41,8 +41,8 @@ namespace ZenmeDex
         {
             var p = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Margin = new Padding(5), Padding = new Padding(12) };
             p.Paint += (_, e) => ControlPaint.DrawBorder(e.Graphics, p.ClientRectangle, Border, ButtonBorderStyle.Solid);
-            p.Controls.Add(new Label { Text = title, AutoSize = true, Left = 16, Top = 12, ForeColor = kp, Font = new Font("Segoe UI", 9, FontStyle.Bold) });
-            p.Controls.Add(new Label { Text = value, AutoSize = true, Left = 16, Top = 40, ForeColor = kk, Font = new Font("Segoe UI", 14, FontStyle.Bold) });
+            p.Controls.Add(new Label { Text = title, AutoSize = true, Left = 16, Top = 12, ForeColor = Slate, Font = new Font("Segoe UI", 9, FontStyle.Bold) });
+            p.Controls.Add(new Label { Text = value, AutoSize = true, Left = 16, Top = 40, ForeColor = Navy, Font = new Font("Segoe UI", 14, FontStyle.Bold) });
             p.Controls.Add(new Label { Text = unit, AutoSize = true, Left = 18, Top = 78, ForeColor = color, Font = new Font("Segoe UI", 8, FontStyle.Bold) });
             return p;
         }

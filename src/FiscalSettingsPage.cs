@@ -180,7 +180,7 @@ namespace ZenmeDex
             vkn = Input("VKN / TCKN");
             printerName = Input("Windows yazıcı adı");
             note = Input("Admin notu / kurulum açıklaması");
-            active = new CheckBox { Text = "Bu entegrasyonu aktif kullan", Dock = DockStyle.Fill, Checked = false, Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = kk };
+            active = new CheckBox { Text = "Bu entegrasyonu aktif kullan", Dock = DockStyle.Fill, Checked = false, Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = Navy };
 
             AddCell(g, 0, 0, "Modül Türü", integrationType);
             AddCell(g, 2, 0, "Sağlayıcı", provider);
@@ -213,12 +213,12 @@ namespace ZenmeDex
         private Control Toolbar()
         {
             FlowLayoutPanel f = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Soft, Padding = new Padding(8), FlowDirection = FlowDirection.LeftToRight };
-            Button yeni = Btn("Yeni Tanım", kl); yeni.Width = 125; yeni.Height = 40; yeni.Click += (_, __) => ClearEditor();
-            Button kaydet = Btn("Satın Alınan Modülü Kaydet", km); kaydet.Width = 220; kaydet.Height = 40; kaydet.Click += (_, __) => InsertIntegration();
+            Button yeni = Btn("Yeni Tanım", Sky); yeni.Width = 125; yeni.Height = 40; yeni.Click += (_, __) => ClearEditor();
+            Button kaydet = Btn("Satın Alınan Modülü Kaydet", Green); kaydet.Width = 220; kaydet.Height = 40; kaydet.Click += (_, __) => InsertIntegration();
             Button guncelle = Btn("Seçili Tanımı Güncelle", Orange); guncelle.Width = 190; guncelle.Height = 40; guncelle.Click += (_, __) => UpdateIntegration();
-            Button test = Btn("Bağlantı Test Et", ko); test.Width = 150; test.Height = 40; test.Click += (_, __) => TestIntegration();
-            Button pasif = Btn("Pasifleştir", kn); pasif.Width = 130; pasif.Height = 40; pasif.Click += (_, __) => DisableIntegration();
-            Button sil = Btn("Sil", kp); sil.Width = 90; sil.Height = 40; sil.Click += (_, __) => DeleteIntegration();
+            Button test = Btn("Bağlantı Test Et", Purple); test.Width = 150; test.Height = 40; test.Click += (_, __) => TestIntegration();
+            Button pasif = Btn("Pasifleştir", Red); pasif.Width = 130; pasif.Height = 40; pasif.Click += (_, __) => DisableIntegration();
+            Button sil = Btn("Sil", Slate); sil.Width = 90; sil.Height = 40; sil.Click += (_, __) => DeleteIntegration();
             Button queue = Btn("Kuyruk Yenile", Color.FromArgb(30, 64, 175)); queue.Width = 135; queue.Height = 40; queue.Click += (_, __) => LoadQueue();
             f.Controls.Add(yeni); f.Controls.Add(kaydet); f.Controls.Add(guncelle); f.Controls.Add(test); f.Controls.Add(pasif); f.Controls.Add(sil); f.Controls.Add(queue);
             return f;
@@ -226,7 +226,7 @@ namespace ZenmeDex
 
         private void AddCell(TableLayoutPanel p, int col, int row, string label, Control input)
         {
-            p.Controls.Add(new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = kk }, col, row);
+            p.Controls.Add(new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = Navy }, col, row);
             input.Dock = DockStyle.Fill;
             input.Margin = new Padding(6);
             p.Controls.Add(input, col + 1, row);

@@ -88,7 +88,6 @@ public class PurchaseInvoiceForm : Form
 public class PageBase : UserControl
 {
     protected readonly Color Bg=Color.FromArgb(238,245,252), Navy=Color.FromArgb(15,37,76), Sky=Color.FromArgb(14,165,233), Green=Color.FromArgb(34,197,94), Red=Color.FromArgb(225,29,72), Orange=Color.FromArgb(249,115,22), Purple=Color.FromArgb(124,58,237), Slate=Color.FromArgb(72,91,81), Border=Color.FromArgb(205,220,235), Soft=Color.FromArgb(238,243,240);
-    protected readonly Color kk=Color.FromArgb(15,37,76), kl=Color.FromArgb(14,165,233), km=Color.FromArgb(34,197,94), kn=Color.FromArgb(225,29,72), ko=Color.FromArgb(124,58,237), kp=Color.FromArgb(72,91,81);
     protected readonly Color Accent=Color.FromArgb(34,197,94), Blue=Color.FromArgb(37,99,235), RedBg=Color.FromArgb(225,29,72), Teal=Color.FromArgb(13,148,136), Dark=Color.FromArgb(15,37,76), DarkText=Color.FromArgb(15,37,76), SubText=Color.FromArgb(100,116,139);
     protected Panel Card()
     {

@@ -77,10 +77,10 @@ public class UsersStaffPage : PageBase
         }
         f.Controls.Add(L("Yetkiler"),0,2); f.Controls.Add(perms,1,2); f.SetColumnSpan(perms,7);
 
-        Button save=Btn("Kaydet / Güncelle",km); save.Dock=DockStyle.Fill; save.Click+=(_,_)=>SaveUser();
-        Button clear=Btn("Yeni Form",kl); clear.Dock=DockStyle.Fill; clear.Click+=(_,_)=>ClearForm();
+        Button save=Btn("Kaydet / Güncelle",Green); save.Dock=DockStyle.Fill; save.Click+=(_,_)=>SaveUser();
+        Button clear=Btn("Yeni Form",Sky); clear.Dock=DockStyle.Fill; clear.Click+=(_,_)=>ClearForm();
         Button passive=Btn("Pasife Al",Orange); passive.Dock=DockStyle.Fill; passive.Click+=(_,_)=>PassiveUser();
-        Button del=Btn("Sil",kn); del.Dock=DockStyle.Fill; del.Click+=(_,_)=>DeleteUser();
+        Button del=Btn("Sil",Red); del.Dock=DockStyle.Fill; del.Click+=(_,_)=>DeleteUser();
         f.Controls.Add(save,0,3); f.SetColumnSpan(save,2); f.Controls.Add(clear,2,3); f.SetColumnSpan(clear,2);
         f.Controls.Add(passive,4,3); f.SetColumnSpan(passive,2); f.Controls.Add(del,6,3); f.SetColumnSpan(del,2);
 
@@ -91,7 +91,7 @@ public class UsersStaffPage : PageBase
         grid.CellDoubleClick+=(_,_)=>LoadSelected();
     }
 
-    private Control InfoMini() => new Label{Text="Firma kullanıcıları yerel program içindir",Dock=DockStyle.Fill,TextAlign=System.Drawing.ContentAlignment.BottomCenter,ForeColor=kp,Font=new System.Drawing.Font("Segoe UI", 9, System.Drawing.FontStyle.Bold)};
+    private Control InfoMini() => new Label{Text="Firma kullanıcıları yerel program içindir",Dock=DockStyle.Fill,TextAlign=System.Drawing.ContentAlignment.BottomCenter,ForeColor=Slate,Font=new System.Drawing.Font("Segoe UI", 9, System.Drawing.FontStyle.Bold)};
 
     private void LoadUsers()
     {
