@@ -60,7 +60,7 @@ namespace ZenmeDex
         /// Returns 1 when a row with a barcode is current and 0 otherwise; the barcode comes back
         /// through the out parameter and is empty on 0.
         /// </summary>
-        int SelectedProductIdByBarcode(out string barcode)
+        int SelectedBarcode(out string barcode)
         {
             barcode = "";
             if (grid.CurrentRow == null || grid.CurrentRow.Cells["Barkod"].Value == null) return 0;
@@ -74,7 +74,7 @@ namespace ZenmeDex
         /// </summary>
         void OpenDetail()
         {
-            if (SelectedProductIdByBarcode(out string barcode) <= 0) { MessageBox.Show("Ürün seçin."); return; }
+            if (SelectedBarcode(out string barcode) <= 0) { MessageBox.Show("Ürün seçin."); return; }
             // Quotes in the barcode are doubled by Esc so the value stays inside the SQL string
             // literal.
             DataTable p = Db.Table("SELECT * FROM products WHERE barcode='" + Esc(barcode) + "' LIMIT 1");

@@ -53,11 +53,11 @@ namespace ZenmeDex
             try
             {
                 // Eski sürümlerde DB program klasöründe kalmış olabilir. Bir kez AppData içine kopyala.
-                string currentFull = Path.GetFullPath(LegacyDataDir).TrimEnd(Path.DirectorySeparatorChar);
+                string legacyFull = Path.GetFullPath(LegacyDataDir).TrimEnd(Path.DirectorySeparatorChar);
                 string newFull = Path.GetFullPath(DataDir).TrimEnd(Path.DirectorySeparatorChar);
                 // When the program folder and the profile folder resolve to the same place, there
                 // is nothing to copy.
-                if (string.Equals(currentFull, newFull, StringComparison.OrdinalIgnoreCase)) return;
+                if (string.Equals(legacyFull, newFull, StringComparison.OrdinalIgnoreCase)) return;
                 // An existing profile database is never overwritten by the legacy copy.
                 if (File.Exists(DbPath)) return;
                 if (!Directory.Exists(LegacyDataDir)) return;
@@ -268,7 +268,7 @@ v TEXT DEFAULT ''
                 MigrateBarkodBulutDomainSettings();
                 // Runs last so that it sees the products table in its final shape. It removes
                 // fast-sale links whose barcode has no active product.
-                LinkFastProducts(c);
+                RemoveInactiveFastSaleLinks(c);
             }
         }
         private static void Upgrade(SQLiteConnection c)
@@ -371,7 +371,7 @@ INSERT OR IGNORE INTO currencies(code,rate) VALUES('TRY',1),('USD',32),('EUR',35
                 }
             }
         }
-        private static void LinkFastProducts(SQLiteConnection c)
+        private static void RemoveInactiveFastSaleLinks(SQLiteConnection c)
         {
             using (var cmd = c.CreateCommand()) {
                 cmd.CommandText = @"DELETE FROM fast_sale_group_products

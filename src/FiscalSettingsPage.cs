@@ -74,12 +74,12 @@ namespace ZenmeDex
                 Dock = DockStyle.Fill,
                 Font = new Font("Segoe UI", 10F, FontStyle.Bold)
             };
-            TabPage tab1 = new TabPage("Satın Alınan Entegrasyonlar");
-            TabPage tab2 = new TabPage("Gönderim Kuyruğu");
-            tab1.BackColor = Color.White;
-            tab2.BackColor = Color.White;
-            tabs.TabPages.Add(tab1);
-            tabs.TabPages.Add(tab2);
+            TabPage integrationsTab = new TabPage("Satın Alınan Entegrasyonlar");
+            TabPage queueTab = new TabPage("Gönderim Kuyruğu");
+            integrationsTab.BackColor = Color.White;
+            queueTab.BackColor = Color.White;
+            tabs.TabPages.Add(integrationsTab);
+            tabs.TabPages.Add(queueTab);
             main.Controls.Add(tabs, 0, 4);
 
             StyleGrid(grid);
@@ -88,10 +88,10 @@ namespace ZenmeDex
             // grid cells, because the grid holds secrets only in their protected form.
             grid.CellClick += (_, __) => LoadSelected();
             grid.CellDoubleClick += (_, __) => LoadSelected();
-            tab1.Controls.Add(grid);
+            integrationsTab.Controls.Add(grid);
 
             StyleGrid(queueGrid);
-            tab2.Controls.Add(queueGrid);
+            queueTab.Controls.Add(queueGrid);
 
             LoadGrid();
             LoadQueue();

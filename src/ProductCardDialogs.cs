@@ -86,7 +86,7 @@ namespace ZenmeDex
             card.Controls.Add(s);card.Controls.Add(v);card.Controls.Add(t);card.Controls.Add(left); grid.Controls.Add(card,col,row);
         }
     }
-    public class ReleaseProductDialog : Form
+    public class NewProductCardDialog : Form
     {
         /// <summary>
         /// Read live from the textbox, so it matches the barcode that was saved only after an OK
@@ -95,7 +95,7 @@ namespace ZenmeDex
         public string SavedBarcode{get{return barcode.Text.Trim();}}
         private TextBox barcode=new();private TextBox name=new();private TextBox brand=new();private TextBox category=new();private TextBox group=new();
         private NumericUpDown buy=new();private NumericUpDown price=new();private NumericUpDown vat=new();private NumericUpDown stock=new();private NumericUpDown minStock=new();
-        public ReleaseProductDialog(string initialBarcode="")
+        public NewProductCardDialog(string initialBarcode="")
         {
             Text="Yeni Ürün Kartı";Width=760;Height=590;StartPosition=FormStartPosition.CenterScreen;BackColor=Color.FromArgb(246,248,251);
             FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;MinimizeBox=false;

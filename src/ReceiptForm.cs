@@ -24,7 +24,7 @@ public class ReceiptForm:Form
         receiptText=text??""; saleNo=no??""; this.total=total; this.vatTotal=vatTotal; this.payType=payType??""; Text="Kurumsal Fiş Önizleme"; Width=760; Height=720; MinimumSize=new Size(680,620); StartPosition=FormStartPosition.CenterParent; BackColor=Bg; Font=new Font("Segoe UI",9);
         // These texts must be set after Build, because Build replaces preview, lblTotal and lblPay
         // with new controls. Text written before Build would be lost.
-        Build(); preview.Text=BuildProfessionalText(); lblTotal.Text="Genel Toplam\n"+total.ToString("N2")+" ₺"; lblPay.Text="Ödeme Tipi\n"+payType;
+        Build(); preview.Text=BuildReceiptText(); lblTotal.Text="Genel Toplam\n"+total.ToString("N2")+" ₺"; lblPay.Text="Ödeme Tipi\n"+payType;
         // Printing is queued with BeginInvoke so it runs after the Shown handlers return and the
         // window is on screen. Callers that print themselves through PrintDirect can pass false
         // here so one sale is not printed twice.
@@ -105,7 +105,7 @@ public class ReceiptForm:Form
 
     private Button Btn(string text,Color back){ var b=new Button{Text=text,Width=150,Height=44,Dock=DockStyle.Fill,BackColor=back,ForeColor=Color.White,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",9,FontStyle.Bold),Margin=new Padding(7)}; b.FlatAppearance.BorderSize=0; return b; }
 
-    private string BuildProfessionalText()
+    private string BuildReceiptText()
     {
         // A missing key counts as "1", so every optional section is shown unless it is turned off
         // explicitly.

@@ -186,7 +186,7 @@ WHERE g.group_id=@g AND IFNULL(g.active,1)=1 AND p.active=1 AND p.fast=1 ORDER B
             var p = Find("barcode=@c", text);
             if (p != null) { Add(p, 1, null); return; }
             if (ScaleBarcodeParser.TryParse(text, out var scale) && (p = Find("barcode=@c OR stock_code=@c", scale.ProductCode)) != null) { Add(p, scale.Quantity, scale.PriceOverride); return; }
-            using var d = new ReleaseProductDialog(text);
+            using var d = new NewProductCardDialog(text);
             if (d.ShowDialog(this) != DialogResult.OK) return;
             p = Find("barcode=@c", d.SavedBarcode);
             if (p != null) Add(p, 1, null);

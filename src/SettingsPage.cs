@@ -6,7 +6,7 @@ namespace ZenmeDex;
 internal class SettingsPage : PageBase
 {
     TextBox company=null!, tradeTitle=null!, taxOffice=null!, taxNo=null!, mersis=null!, phone=null!, email=null!, website=null!, address=null!, city=null!, district=null!, branch=null!;
-    TextBox cashierPrefix=null!, note=null!, receiptHeader=null!, receiptFooter=null!, receiptWidth=null!, licenseKey=null!, companyCode=null!, cloudApiUrl=null!, cloudToken=null!;
+    TextBox cashierPrefix=null!, receiptNote=null!, receiptHeader=null!, receiptFooter=null!, receiptWidth=null!, licenseKey=null!, companyCode=null!, cloudApiUrl=null!, cloudToken=null!;
     ComboBox currency=null!, printer=null!, paper=null!, fiscalType=null!, fiscalConnection=null!;
     ComboBox sectorTheme=null!;
     TextBox fiscalBrand=null!, fiscalModel=null!, fiscalIp=null!, fiscalPort=null!;
@@ -104,16 +104,16 @@ internal class SettingsPage : PageBase
     {
         var p=new TabPage("Satış / Fiş"){BackColor=Color.White};
         var g=WideFormGrid(); p.Controls.Add(g);
-        cashierPrefix=Input("Kasa kodu / fiş ön eki"); note=Input("Fiş alt notu"); receiptHeader=Input("Fiş üst mesajı"); receiptFooter=Input("Fiş alt mesajı"); receiptWidth=Input("58"); currency=SelectBox(); currency.Items.AddRange(new object[]{"TRY","USD","EUR"});
+        cashierPrefix=Input("Kasa kodu / fiş ön eki"); receiptNote=Input("Fiş alt notu"); receiptHeader=Input("Fiş üst mesajı"); receiptFooter=Input("Fiş alt mesajı"); receiptWidth=Input("58"); currency=SelectBox(); currency.Items.AddRange(new object[]{"TRY","USD","EUR"});
         blockNoStock=new CheckBox{Text="Stok bitince satış yapma",Dock=DockStyle.Fill,Font=new Font("Segoe UI",10,FontStyle.Bold)};
         showVat=new CheckBox{Text="Fişte KDV yazsın",Dock=DockStyle.Fill,Font=new Font("Segoe UI",10,FontStyle.Bold)};
         gibQueue=new CheckBox{Text="Satıştan sonra GİB kuyruğuna ekle",Dock=DockStyle.Fill,Font=new Font("Segoe UI",10,FontStyle.Bold)};
         AddRow(g,0,"Para Birimi",currency,"Fiş Genişliği",receiptWidth);
-        AddRow(g,1,"Kasa Ön Eki",cashierPrefix,"Fiş Notu",note);
+        AddRow(g,1,"Kasa Ön Eki",cashierPrefix,"Fiş Notu",receiptNote);
         AddRow(g,2,"Fiş Üst Yazı",receiptHeader,"Fiş Alt Yazı",receiptFooter);
         g.Controls.Add(new Label(),0,3); g.Controls.Add(blockNoStock,1,3); g.Controls.Add(showVat,2,3); g.Controls.Add(gibQueue,3,3);
-        var note2=InfoBox("Satış davranışı, fiş şablonu ve mali kuyruk tercihleri burada saklanır. Fiş ekranı bu alanları otomatik kullanır.");
-        g.Controls.Add(note2,0,6); g.SetColumnSpan(note2,4);
+        var note=InfoBox("Satış davranışı, fiş şablonu ve mali kuyruk tercihleri burada saklanır. Fiş ekranı bu alanları otomatik kullanır.");
+        g.Controls.Add(note,0,6); g.SetColumnSpan(note,4);
         return p;
     }
     TabPage BuildThemeTab()
@@ -336,7 +336,7 @@ Ana Hizmet: Çerkezköy Web Tasarım, Yazılım ve Ticari Otomasyon"};
         // The paper combo reads receipt_width, the same key as the width box. If the stored
         // printer is no longer installed, the first item is selected instead, which is always the
         // default Windows printer entry added in BuildPrinterTab.
-        cashierPrefix.Text=Db.Setting("cashier_prefix","KASA"); note.Text=Db.Setting("receipt_note","İyi günler dileriz."); receiptHeader.Text=Db.Setting("receipt_header",""); receiptFooter.Text=Db.Setting("receipt_footer",""); receiptWidth.Text=Db.Setting("receipt_width","58"); currency.Text=Db.Setting("currency","TRY"); paper.Text=Db.Setting("receipt_width","58"); string p=Db.Setting("printer","Varsayılan Windows Yazıcısı"); if(printer.Items.Contains(p))printer.Text=p; else if(printer.Items.Count>0)printer.SelectedIndex=0;
+        cashierPrefix.Text=Db.Setting("cashier_prefix","KASA"); receiptNote.Text=Db.Setting("receipt_note","İyi günler dileriz."); receiptHeader.Text=Db.Setting("receipt_header",""); receiptFooter.Text=Db.Setting("receipt_footer",""); receiptWidth.Text=Db.Setting("receipt_width","58"); currency.Text=Db.Setting("currency","TRY"); paper.Text=Db.Setting("receipt_width","58"); string p=Db.Setting("printer","Varsayılan Windows Yazıcısı"); if(printer.Items.Contains(p))printer.Text=p; else if(printer.Items.Count>0)printer.SelectedIndex=0;
         blockNoStock.Checked=Db.Setting("block_no_stock","1")=="1"; showVat.Checked=Db.Setting("show_vat","1")=="1"; gibQueue.Checked=Db.Setting("gib_auto_queue","1")=="1";
         // The API URL falls back to default_cloud_api_url and then to the placeholder address. It
         // is replaced by its normalised form only when normalisation succeeds; otherwise the raw
@@ -363,7 +363,7 @@ Ana Hizmet: Çerkezköy Web Tasarım, Yazılım ve Ticari Otomasyon"};
         // and anything else is "market". license_required and demo_limited_mode are always set to
         // "1". cloud_work_mode is derived from LicenseGuard in this order: licensed, then limited,
         // otherwise locked.
-        Db.Set("cashier_prefix",cashierPrefix.Text.Trim()); Db.Set("receipt_note",note.Text.Trim()); Db.Set("receipt_header",receiptHeader.Text.Trim()); Db.Set("receipt_footer",receiptFooter.Text.Trim()); Db.Set("receipt_width",receiptWidth.Text.Trim()); Db.Set("currency",currency.Text); if(sectorTheme!=null){string t="market"; if(sectorTheme.SelectedIndex==1)t="kebap"; else if(sectorTheme.SelectedIndex==2)t="teknik"; Db.Set("ui_theme",t);} Db.Set("printer",printer.Text); Db.Set("block_no_stock",blockNoStock.Checked?"1":"0"); Db.Set("show_vat",showVat.Checked?"1":"0"); Db.Set("gib_auto_queue",gibQueue.Checked?"1":"0"); Db.Set("license_required","1"); Db.Set("demo_limited_mode","1"); Db.Set("cloud_work_mode",LicenseGuard.HasUsableLicense()?"licensed":LicenseGuard.IsLimitedMode()?"limited":"locked"); Db.Set("cloud_products",LicenseGuard.CloudSyncAllowed()?"1":"0");
+        Db.Set("cashier_prefix",cashierPrefix.Text.Trim()); Db.Set("receipt_note",receiptNote.Text.Trim()); Db.Set("receipt_header",receiptHeader.Text.Trim()); Db.Set("receipt_footer",receiptFooter.Text.Trim()); Db.Set("receipt_width",receiptWidth.Text.Trim()); Db.Set("currency",currency.Text); if(sectorTheme!=null){string t="market"; if(sectorTheme.SelectedIndex==1)t="kebap"; else if(sectorTheme.SelectedIndex==2)t="teknik"; Db.Set("ui_theme",t);} Db.Set("printer",printer.Text); Db.Set("block_no_stock",blockNoStock.Checked?"1":"0"); Db.Set("show_vat",showVat.Checked?"1":"0"); Db.Set("gib_auto_queue",gibQueue.Checked?"1":"0"); Db.Set("license_required","1"); Db.Set("demo_limited_mode","1"); Db.Set("cloud_work_mode",LicenseGuard.HasUsableLicense()?"licensed":LicenseGuard.IsLimitedMode()?"limited":"locked"); Db.Set("cloud_products",LicenseGuard.CloudSyncAllowed()?"1":"0");
         // The normalised address is written both as the current and as the default API URL.
         // LoadSettings falls back to the default key when cloud_api_url is missing. SaveLicenseRow
         // runs after the settings writes, so it reads the values just stored.

@@ -89,14 +89,14 @@ namespace ZenmeDex
             if (p.Rows.Count == 0) return;
             // System stock is read fresh from the database rather than from the grid, so the
             // difference uses the current value.
-            decimal system = Convert.ToDecimal(p.Rows[0]["stock"]);
+            decimal systemStock = Convert.ToDecimal(p.Rows[0]["stock"]);
             // Counted minus system: counting 8 against a system stock of 10 gives -2, so a
             // negative value means a shortfall.
-            decimal diff = counted - system;
+            decimal diff = counted - systemStock;
             // The count row is written before the stock update so it keeps the old system stock.
             // The two statements are separate calls, so a failure between them leaves a count row
             // without the stock change.
-            Db.Execute($"INSERT INTO stock_counts(barcode,old_stock,counted_stock,diff,note) VALUES('{Esc(barcode)}',{system.ToString(CultureInfo.InvariantCulture)},{counted.ToString(CultureInfo.InvariantCulture)},{diff.ToString(CultureInfo.InvariantCulture)},'Manuel stok sayımı')");
+            Db.Execute($"INSERT INTO stock_counts(barcode,old_stock,counted_stock,diff,note) VALUES('{Esc(barcode)}',{systemStock.ToString(CultureInfo.InvariantCulture)},{counted.ToString(CultureInfo.InvariantCulture)},{diff.ToString(CultureInfo.InvariantCulture)},'Manuel stok sayımı')");
             Db.Execute($"UPDATE products SET stock={counted.ToString(CultureInfo.InvariantCulture)} WHERE barcode='{Esc(barcode)}'");
             actual.Clear();
             LoadData();
