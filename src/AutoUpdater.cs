@@ -453,8 +453,7 @@ public static class AutoUpdater
             "exit /b 1"
         };
 
-        var body = string.Join("\r\n", lines);
-        File.WriteAllText(script, body, Encoding.ASCII);
+        File.WriteAllText(script, string.Join("\r\n", lines), Encoding.ASCII);
         return script;
     }
 

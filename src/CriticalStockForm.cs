@@ -136,7 +136,7 @@ namespace ZenmeDex
         /// </summary>
         string Esc(string v) => (v ?? "").Replace("'", "''");
         TextBox Input(string t) => new TextBox { Text = t, Dock = DockStyle.Fill, Font = new Font("Segoe UI", 10), Margin = new Padding(6) };
-        TextBox Read(string t) { var b = new TextBox { Text = t ?? "", Dock = DockStyle.Fill, ReadOnly = true, BackColor = Color.FromArgb(238, 243, 240), Font = new Font("Segoe UI", 10), Margin = new Padding(6) }; return b; }
+        TextBox Read(string t) => new TextBox { Text = t ?? "", Dock = DockStyle.Fill, ReadOnly = true, BackColor = Color.FromArgb(238, 243, 240), Font = new Font("Segoe UI", 10), Margin = new Padding(6) };
         void AddRow(TableLayoutPanel f, int row, string l1, Control c1, string l2, Control c2) { f.Controls.Add(L(l1), 0, row); f.Controls.Add(c1, 1, row); f.Controls.Add(L(l2), 2, row); f.Controls.Add(c2, 3, row); }
         Label L(string t) => new Label { Text = t, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleRight, ForeColor = Navy, Font = new Font("Segoe UI", 10, FontStyle.Bold) };
         Button Btn(string t, Color c) { var b = new Button { Text = t, Width = 145, Height = 40, BackColor = c, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9, FontStyle.Bold), Margin = new Padding(5) }; b.FlatAppearance.BorderSize = 0; return b; }

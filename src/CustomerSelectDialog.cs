@@ -93,7 +93,7 @@ public class CustomerSelectDialog : Form
 
     private Button B(string text,Color c)
     {
-        var b=new Button
+        return new Button
         {
             Text=text,
             Dock=DockStyle.Fill,
@@ -103,8 +103,6 @@ public class CustomerSelectDialog : Form
             Font=new Font("Segoe UI",10,FontStyle.Bold),
             Margin=new Padding(6,10,0,10)
         };
-
-        return b;
     }
 
     private void ReloadCustomerGrid()

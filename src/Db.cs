@@ -85,8 +85,7 @@ namespace ZenmeDex
             Directory.CreateDirectory(target);
             foreach (string file in Directory.GetFiles(source))
             {
-                string dest = Path.Combine(target, Path.GetFileName(file));
-                File.Copy(file, dest, true);
+                File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
             }
             foreach (string dir in Directory.GetDirectories(source))
             {
@@ -925,8 +924,7 @@ ON CONFLICT(license_key,barcode) DO UPDATE SET price=@price,stock=@stock,dirty=1
         {
             try
             {
-                string cur = Setting(k, "");
-                if (String.IsNullOrWhiteSpace(cur)) Set(k, v);
+                if (String.IsNullOrWhiteSpace(Setting(k, ""))) Set(k, v);
             }
             catch { }
         }

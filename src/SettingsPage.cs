@@ -77,8 +77,7 @@ internal class SettingsPage : PageBase
         p.Controls.Add(g);
         g.Controls.Add(Title("Hızlı satış listeleri"),0,0);
         g.Controls.Add(new Label{Text="Ana Ürünler ve Liste 1–4 adlarını burada değiştirin. Satış ekranında yalnızca liste sekmeleri görünür; yönetim alanı ekrana yük bindirmez.",Dock=DockStyle.Fill,Font=new Font("Segoe UI",10,FontStyle.Bold),ForeColor=SubText,TextAlign=ContentAlignment.MiddleLeft},0,1);
-        var info=InfoBox("Liste adları değiştiğinde hızlı satış ekranı bir sonraki açılışta otomatik yenilenir. Ürünlerin hangi listede görüneceği Hızlı Reyonlar bölümünden belirlenir.");
-        g.Controls.Add(info,0,2);
+        g.Controls.Add(InfoBox("Liste adları değiştiğinde hızlı satış ekranı bir sonraki açılışta otomatik yenilenir. Ürünlerin hangi listede görüneceği Hızlı Reyonlar bölümünden belirlenir."),0,2);
         // The names are edited and stored by the dialog itself; this page only shows a
         // confirmation when the dialog returns OK.
         var b=Btn("LİSTE ADLARINI DÜZENLE",Red); b.Dock=DockStyle.Left; b.Width=240; b.Click+=(_,_)=>{using var d=new QuickGroupNamesDialog(); if(d.ShowDialog(FindForm())==DialogResult.OK) MessageBox.Show("Hızlı satış liste adları kaydedildi.","SYMENEX POS");};
@@ -132,8 +131,7 @@ internal class SettingsPage : PageBase
     }
     TextBox ReadBox(string text)
     {
-        var t=new TextBox{Text=text, ReadOnly=true, Dock=DockStyle.Fill, BackColor=Color.FromArgb(238,243,240), Font=new Font("Segoe UI",10,FontStyle.Bold), Margin=new Padding(6)};
-        return t;
+        return new TextBox{Text=text, ReadOnly=true, Dock=DockStyle.Fill, BackColor=Color.FromArgb(238,243,240), Font=new Font("Segoe UI",10,FontStyle.Bold), Margin=new Padding(6)};
     }
     TabPage BuildCloudLicenseTab()
     {
@@ -149,8 +147,7 @@ internal class SettingsPage : PageBase
         outer.Controls.Add(left,0,0);
         outer.Controls.Add(right,1,0);
 
-        var h=new Label{Text="Otomatik Lisans Bilgileri",Dock=DockStyle.Top,Height=38,Font=new Font("Segoe UI",15,FontStyle.Bold),ForeColor=Dark};
-        left.Controls.Add(h);
+        left.Controls.Add(new Label{Text="Otomatik Lisans Bilgileri",Dock=DockStyle.Top,Height=38,Font=new Font("Segoe UI",15,FontStyle.Bold),ForeColor=Dark});
 
         // The Top-docked children of the left panel are stacked by z-order. Calling BringToFront
         // on each newly added control docks it after the earlier ones, so it sits below them. The
