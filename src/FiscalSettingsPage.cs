@@ -120,7 +120,7 @@ namespace ZenmeDex
 
         private Control Editor()
         {
-            Panel wrap = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(238, 243, 240), Padding = new Padding(14) };
+            Panel wrap = new Panel { Dock = DockStyle.Fill, BackColor = Soft, Padding = new Padding(14) };
             wrap.Paint += (_, e) => ControlPaint.DrawBorder(e.Graphics, wrap.ClientRectangle, Border, ButtonBorderStyle.Solid);
 
             // Six columns make three label/input pairs per row. AddCell puts the label at col and
@@ -130,7 +130,7 @@ namespace ZenmeDex
                 Dock = DockStyle.Fill,
                 ColumnCount = 6,
                 RowCount = 6,
-                BackColor = Color.FromArgb(238, 243, 240)
+                BackColor = Soft
             };
             g.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130));
             g.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33));

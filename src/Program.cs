@@ -115,7 +115,7 @@ public class PageBase : UserControl
         g.ColumnHeadersDefaultCellStyle.ForeColor=Color.White;
         g.ColumnHeadersDefaultCellStyle.Font=new Font("Segoe UI",9,FontStyle.Bold);
         g.DefaultCellStyle.Font=new Font("Segoe UI",9);
-        g.AlternatingRowsDefaultCellStyle.BackColor=Color.FromArgb(238,243,240);
+        g.AlternatingRowsDefaultCellStyle.BackColor=Soft;
     }
     protected Panel InfoBox(string text)
     {

@@ -131,7 +131,7 @@ internal class SettingsPage : PageBase
     }
     TextBox ReadBox(string text)
     {
-        return new TextBox{Text=text, ReadOnly=true, Dock=DockStyle.Fill, BackColor=Color.FromArgb(238,243,240), Font=new Font("Segoe UI",10,FontStyle.Bold), Margin=new Padding(6)};
+        return new TextBox{Text=text, ReadOnly=true, Dock=DockStyle.Fill, BackColor=Soft, Font=new Font("Segoe UI",10,FontStyle.Bold), Margin=new Padding(6)};
     }
     TabPage BuildCloudLicenseTab()
     {
@@ -247,7 +247,7 @@ internal class SettingsPage : PageBase
         left.Controls.Add(new Label{Text="SYMENEX POS OTOMASYONU\nTicari Otomasyon\n\nİletişim: 0555 000 00 00\nBölge: Çerkezköy / Tekirdağ",Dock=DockStyle.Fill,Font=new Font("Segoe UI",12,FontStyle.Bold),ForeColor=Dark,TextAlign=ContentAlignment.MiddleLeft,Padding=new Padding(10)},0,1);
         left.Controls.Add(InfoBox("Yasal Not\nBu yazılım SYMENEX Bilişim markası altında ticari kullanım için hazırlanmıştır. İzinsiz kopyalama, dağıtma, lisans anahtarı paylaşma ve kaynak kodu üçüncü kişilere verme yasaktır."),0,2);
 
-        var text=new RichTextBox{Dock=DockStyle.Fill,ReadOnly=true,BorderStyle=BorderStyle.FixedSingle,BackColor=Color.FromArgb(238,243,240),Font=new Font("Segoe UI",10),ForeColor=Color.FromArgb(15,37,76),Text=@"HAKKIMIZDA
+        var text=new RichTextBox{Dock=DockStyle.Fill,ReadOnly=true,BorderStyle=BorderStyle.FixedSingle,BackColor=Soft,Font=new Font("Segoe UI",10),ForeColor=Dark,Text=@"HAKKIMIZDA
 
 2013'ten Bugüne: Çerkezköy’de Dijital Dönüşümün Öncüsü
 
