@@ -104,7 +104,7 @@ namespace ZenmeDex
         {
             using (var c = Open())
             {
-                // V35 ürün/ayar/satış/kasa çekirdeği
+                // Ürün/ayar/satış/kasa çekirdeği
                 using (var m = c.CreateCommand())
                 {
                     m.CommandText = @"
@@ -272,7 +272,7 @@ v TEXT DEFAULT ''
         }
         private static void Upgrade(SQLiteConnection c)
         {
-            // V36.6 gerçek kullanıcı yönetimi alanları
+            // Gerçek kullanıcı yönetimi alanları
             SafeAlter(c, "users", "phone", "TEXT DEFAULT ''");
             SafeAlter(c, "users", "email", "TEXT DEFAULT ''");
             SafeAlter(c, "users", "active", "INTEGER DEFAULT 1");
@@ -634,7 +634,7 @@ VALUES(@license,@company,@api,@token,@status,@last,@expire,@device)";
             }
         }
 
-        // V36.9: Programı silmeden yeni kullanıcı/lisans aktarımı.
+        // Programı silmeden yeni kullanıcı/lisans aktarımı.
         // Eski lisansın yerel ürünleri kaybolmaz; ürünler yeni lisansın kataloğuna
         // sahiplik bilgisiyle işaretlenir ve buluta tekrar aktarım kuyruğuna alınır.
         public static string CurrentTenantLicense()
@@ -685,7 +685,7 @@ VALUES(@license,@company,@api,@token,@status,@last,@expire,@device)";
                     cmd.CommandText = "SELECT pass FROM users WHERE code=@c LIMIT 1";
                     cmd.Parameters.AddWithValue("@c", (code ?? "").Trim());
                     string stored = Convert.ToString(cmd.ExecuteScalar() ?? "");
-                    // V36.9.2: Şifreler artık hashli saklanabilir. Hashli değeri
+                    // Şifreler artık hashli saklanabilir. Hashli değeri
                     // otomatik girişe vermek oturumun sessizce düşmesine sebep oluyordu.
                     // Setup otomatik girişi için sadece gerçek düz şifre döndürülür.
                     return PasswordHasher.IsHash(stored) ? "" : stored;
@@ -703,7 +703,7 @@ VALUES(@license,@company,@api,@token,@status,@last,@expire,@device)";
         }
         public static string LicenseKey() { return Db.Setting("cloud_license_key", ""); }
 
-        // V35: Yerel ürünler artık silinmez. İlk kurulumda ürünleri bulutta
+        // Yerel ürünler artık silinmez. İlk kurulumda ürünleri bulutta
         // görsün diye otomatik sync kuyruğu hazırlanır.
         public static int LocalSyncableProductCount()
         {
@@ -763,7 +763,7 @@ VALUES(@entity,@entity_key,@action,@payload,'pending',CURRENT_TIMESTAMP)";
         }
         public static void ImportMasterToProduct(string barcode, decimal price, decimal stock)
         {
-            // V36.9: Bulut ürünü yerel ürünlerin yerini kilitlemez. İçe aktarılan ürünler
+            // Bulut ürünü yerel ürünlerin yerini kilitlemez. İçe aktarılan ürünler
             // yerel ürünlerle aynı tabloda kalır, sadece cloud_owner_license_key ile bilinir.
             using (var c = Db.Open()) using (var cmd = c.CreateCommand())
             {
