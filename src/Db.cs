@@ -283,8 +283,6 @@ v TEXT DEFAULT ''
             SafeAlter(c, "product_groups", "description", "TEXT DEFAULT ''");
             SafeAlter(c, "product_groups", "sort_order", "INTEGER DEFAULT 0");
             SafeAlter(c, "product_groups", "active", "INTEGER DEFAULT 1");
-            SafeAlter(c, "users", "phone", "TEXT DEFAULT ''");
-            SafeAlter(c, "users", "email", "TEXT DEFAULT ''");
             SafeAlter(c, "users", "license_key", "TEXT DEFAULT ''");
             SafeAlter(c, "users", "source", "TEXT DEFAULT 'local'");
             Execute("CREATE TABLE IF NOT EXISTS user_permissions(user_id INTEGER PRIMARY KEY, can_sale INTEGER DEFAULT 1, can_products INTEGER DEFAULT 0, can_stock INTEGER DEFAULT 0, can_customers INTEGER DEFAULT 1, can_reports INTEGER DEFAULT 0, can_settings INTEGER DEFAULT 0, can_fiscal INTEGER DEFAULT 0, can_backup INTEGER DEFAULT 0)");

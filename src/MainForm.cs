@@ -67,16 +67,15 @@ namespace ZenmeDex
 
             shellRoot.Controls.Add(BuildSidebar(), 0, 0);
 
-            var content = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 2, Padding = new Padding(18), BackColor = AppBg };
-            content.RowStyles.Add(new RowStyle(SizeType.Absolute, 100));
-            content.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-            shellRoot.Controls.Add(content, 1, 0);
-            content.Controls.Add(BuildTopbar(), 0, 0);
-            // This assigns the field, not the local TableLayoutPanel of the same name declared
-            // above, so ShowPage places pages inside this inner panel; the 14 px top padding
-            // separates the page from the top bar.
-            this.content = new Panel { Dock = DockStyle.Fill, BackColor = AppBg, Padding = new Padding(0, 14, 0, 0) };
-            content.Controls.Add(this.content, 0, 1);
+            var contentArea = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 2, Padding = new Padding(18), BackColor = AppBg };
+            contentArea.RowStyles.Add(new RowStyle(SizeType.Absolute, 100));
+            contentArea.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            shellRoot.Controls.Add(contentArea, 1, 0);
+            contentArea.Controls.Add(BuildTopbar(), 0, 0);
+            // ShowPage places pages inside this inner panel; the 14 px top padding separates the
+            // page from the top bar.
+            content = new Panel { Dock = DockStyle.Fill, BackColor = AppBg, Padding = new Padding(0, 14, 0, 0) };
+            contentArea.Controls.Add(content, 0, 1);
             ApplyResponsiveLayout();
         }
 

@@ -82,7 +82,8 @@ public class PurchaseInvoiceForm : Form
     }
     TextBox Input(string p)=>new TextBox{PlaceholderText=p,Dock=DockStyle.Fill,Font=new Font("Segoe UI",10),Margin=new Padding(4)};
     Label L(string t)=>new Label{Text=t,Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleRight,ForeColor=Navy,Font=new Font("Segoe UI",10,FontStyle.Bold)};
-    void AddRow(TableLayoutPanel f,int row,string l1,Control c1,string l2,Control c2){f.Controls.Add(L(l1),0,row);f.Controls.Add(c1,1,row);f.Controls.Add(L(l2),2,row);f.Controls.Add(c2,3,row);}    Button Btn(string t,Color c)=>new Button{Text=t,Width=145,Height=40,BackColor=c,ForeColor=Color.White,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",9,FontStyle.Bold),Margin=new Padding(5),FlatAppearance={BorderSize=0}};
+    void AddRow(TableLayoutPanel f,int row,string l1,Control c1,string l2,Control c2){f.Controls.Add(L(l1),0,row);f.Controls.Add(c1,1,row);f.Controls.Add(L(l2),2,row);f.Controls.Add(c2,3,row);}
+    Button Btn(string t,Color c)=>new Button{Text=t,Width=145,Height=40,BackColor=c,ForeColor=Color.White,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",9,FontStyle.Bold),Margin=new Padding(5),FlatAppearance={BorderSize=0}};
     DataGridView Grid()=>new DataGridView{Dock=DockStyle.Fill,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,ReadOnly=true,AllowUserToAddRows=false,BackgroundColor=Color.White,SelectionMode=DataGridViewSelectionMode.FullRowSelect,MultiSelect=false,EnableHeadersVisualStyles=false,ColumnHeadersDefaultCellStyle={BackColor=Navy,ForeColor=Color.White,Font=new Font("Segoe UI",9,FontStyle.Bold)},RowTemplate={Height=34}};
 }
 public class PageBase : UserControl
