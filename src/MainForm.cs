@@ -705,10 +705,9 @@ namespace ZenmeDex
 
         void ShowPage(UserControl page, Button? button)
         {
-            // Each menu click builds a new page instance, so the old page is disposed as it is
-            // removed from the panel.
+            // Each menu click builds a new page instance, so the old page is disposed, which also
+            // removes it from the panel.
             foreach (Control old in content.Controls.Cast<Control>().ToList()) old.Dispose();
-            content.Controls.Clear();
             page.Dock = DockStyle.Fill;
             content.Controls.Add(page);
             // The page's Tag is used as its title; when Tag is null, the heading is "Ana Panel".
